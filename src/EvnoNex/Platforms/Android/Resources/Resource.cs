@@ -1,0 +1,5 @@
+namespace EvnoNex;
+
+public class Resource : _Microsoft.Android.Resource.Designer.ResourceConstant
+{
+}
