@@ -1,0 +1,129 @@
+// Stand-in for MAUI's element tree (Microsoft.Maui.Controls): parents, children and the application's resources.
+using System.Collections.ObjectModel;
+
+namespace Microsoft.Maui
+{
+    public interface IView { }
+
+    public interface IVisualTreeElement
+    {
+        IReadOnlyList<IVisualTreeElement> GetVisualChildren();
+    }
+
+    public static class VisualTreeElementExtensions
+    {
+        public static IReadOnlyList<IVisualTreeElement> GetVisualTreeDescendants(this IVisualTreeElement element)
+        {
+            var all = new List<IVisualTreeElement> { element };
+            foreach (var child in element.GetVisualChildren())
+                all.AddRange(child.GetVisualTreeDescendants());
+            return all;
+        }
+    }
+}
+
+namespace Microsoft.Maui.Controls
+{
+    public class Element : BindableObject, IVisualTreeElement
+    {
+        readonly List<Element> _logicalChildren = new();
+
+        public Element? Parent { get; set; }
+
+        public string? StyleId { get; set; }
+
+        public IReadOnlyList<IVisualTreeElement> GetVisualChildren() => _logicalChildren;
+
+        protected internal void AddLogicalChild(Element child)
+        {
+            child.Parent = this;
+            _logicalChildren.Add(child);
+            child.SetInheritedBindingContext(BindingContext);
+        }
+
+        protected internal void RemoveLogicalChild(Element child)
+        {
+            if (_logicalChildren.Remove(child))
+                child.Parent = null;
+        }
+
+        protected override void OnBindingContextChanged()
+        {
+            foreach (var child in _logicalChildren)
+                child.SetInheritedBindingContext(BindingContext);
+            base.OnBindingContextChanged();
+        }
+    }
+
+    /// <summary>The children of a layout: adding one makes this element its parent.</summary>
+    public class ElementCollection<T> : Collection<T> where T : class
+    {
+        readonly Element _owner;
+
+        public ElementCollection(Element owner) => _owner = owner;
+
+        protected override void InsertItem(int index, T item)
+        {
+            base.InsertItem(index, item);
+            if (item is Element element)
+                _owner.AddLogicalChild(element);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            if (this[index] is Element element)
+                _owner.RemoveLogicalChild(element);
+            base.RemoveItem(index);
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (var element in this.OfType<Element>())
+                _owner.RemoveLogicalChild(element);
+            base.ClearItems();
+        }
+    }
+
+    public class ResourceDictionary : Dictionary<string, object>
+    {
+        public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
+
+        public new object this[string key]
+        {
+            get => TryGetValue(key, out var value) ? value : throw new KeyNotFoundException($"The resource '{key}' is not present in the dictionary.");
+            set => base[key] = value;
+        }
+
+        public new bool TryGetValue(string key, out object value)
+        {
+            if (base.TryGetValue(key, out value!))
+                return true;
+            foreach (var merged in MergedDictionaries.Reverse())
+                if (merged.TryGetValue(key, out value))
+                    return true;
+            return false;
+        }
+    }
+
+    public class Application : Element
+    {
+        public Application() => Current = this;
+
+        public static Application? Current { get; set; }
+
+        public ResourceDictionary Resources { get; set; } = new();
+
+        public IList<Window> Windows { get; } = new List<Window>();
+    }
+
+    public class Window : Element
+    {
+        public Window() { }
+
+        public Window(Page page) => Page = page;
+
+        public Page? Page { get; set; }
+
+        public string? Title { get; set; }
+    }
+}
