@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// Tests share the app data folder and the stand-ins' static device state: run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvnoNex.Tests;
 
 /// <summary>Points the app's data folder at a fresh temporary folder before any test runs.</summary>
