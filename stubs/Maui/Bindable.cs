@@ -66,8 +66,8 @@ namespace Microsoft.Maui.Controls
         public event PropertyChangedEventHandler? PropertyChanged;
         public event EventHandler? BindingContextChanged;
 
-        /// <summary>The bindings set on this object, recorded and never evaluated.</summary>
-        public Dictionary<BindableProperty, BindingBase> Bindings { get; } = new();
+        /// <summary>The bindings set on this object by property name, recorded and never evaluated.</summary>
+        public Dictionary<string, BindingBase> Bindings { get; } = new();
 
         public object? BindingContext
         {
@@ -94,7 +94,7 @@ namespace Microsoft.Maui.Controls
             OnPropertyChanged(property.PropertyName);
         }
 
-        public void SetBinding(BindableProperty targetProperty, BindingBase binding) => Bindings[targetProperty] = binding;
+        public void SetBinding(BindableProperty targetProperty, BindingBase binding) => Bindings[targetProperty.PropertyName] = binding;
 
         /// <summary>Gives a child its parent's context unless the child has its own.</summary>
         internal void SetInheritedBindingContext(object? context)

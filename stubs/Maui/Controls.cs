@@ -1,5 +1,7 @@
 // Stand-in for MAUI's controls (Microsoft.Maui.Controls): properties store values, and setting the value a
 // user changes raises the event the user's action raises, so a test acts as the user does. Nothing is drawn.
+using Microsoft.Maui.Graphics;
+
 namespace Microsoft.Maui.Controls
 {
     public class VisualElement : Element
@@ -7,12 +9,15 @@ namespace Microsoft.Maui.Controls
         public bool IsVisible { get; set; } = true;
         public bool IsEnabled { get; set; } = true;
         public ResourceDictionary Resources { get; set; } = new();
+        public Style? Style { get; set; }
+        public IList<TriggerBase> Triggers { get; } = new List<TriggerBase>();
     }
 
     public class View : VisualElement, IView
     {
     }
 
+    [ContentProperty(nameof(Children))]
     public abstract class Layout : View
     {
         protected Layout() => Children = new ElementCollection<IView>(this);
@@ -28,6 +33,7 @@ namespace Microsoft.Maui.Controls
 
     public class VerticalStackLayout : StackLayout { }
 
+    [ContentProperty(nameof(Content))]
     public class ContentView : View
     {
         View? _content;
@@ -69,6 +75,7 @@ namespace Microsoft.Maui.Controls
         }
     }
 
+    [ContentProperty(nameof(Content))]
     public class ContentPage : Page
     {
         View? _content;
@@ -240,6 +247,11 @@ namespace Microsoft.Maui.Controls
 
         public DataTemplate(Func<object> loadTemplate) => LoadTemplate = loadTemplate;
 
+        public DataTemplate(Type type) : this(() => Activator.CreateInstance(type)!) => Type = type;
+
+        /// <summary>The page or view type a {DataTemplate local:Type} creates.</summary>
+        public Type? Type { get; }
+
         public Func<object>? LoadTemplate { get; set; }
 
         public object? CreateContent() => LoadTemplate?.Invoke();
@@ -266,5 +278,114 @@ namespace Microsoft.Maui
     public readonly record struct CornerRadius(double TopLeft, double TopRight, double BottomLeft, double BottomRight)
     {
         public CornerRadius(double uniformRadius) : this(uniformRadius, uniformRadius, uniformRadius, uniformRadius) { }
+    }
+}
+
+namespace Microsoft.Maui.Controls
+{
+    public class Button : View
+    {
+        public event EventHandler? Clicked;
+
+        public string? Text { get; set; }
+        public ImageSource? ImageSource { get; set; }
+        public Color? BackgroundColor { get; set; }
+        public System.Windows.Input.ICommand? Command { get; set; }
+        public object? CommandParameter { get; set; }
+
+        /// <summary>What a tap does: raises Clicked, then runs the command.</summary>
+        public void SendClicked()
+        {
+            Clicked?.Invoke(this, EventArgs.Empty);
+            if (Command?.CanExecute(CommandParameter) == true)
+                Command.Execute(CommandParameter);
+        }
+    }
+
+    [ContentProperty(nameof(Content))]
+    public class Border : View
+    {
+        View? _content;
+
+        public View? Content
+        {
+            get => _content;
+            set
+            {
+                if (_content != null)
+                    RemoveLogicalChild(_content);
+                _content = value;
+                if (value != null)
+                    AddLogicalChild(value);
+            }
+        }
+    }
+
+    [ContentProperty(nameof(Content))]
+    public class ScrollView : View
+    {
+        View? _content;
+
+        public View? Content
+        {
+            get => _content;
+            set
+            {
+                if (_content != null)
+                    RemoveLogicalChild(_content);
+                _content = value;
+                if (value != null)
+                    AddLogicalChild(value);
+            }
+        }
+    }
+
+    public class Image : View
+    {
+        public ImageSource? Source { get; set; }
+    }
+
+    public class RowDefinition
+    {
+        public string? Height { get; set; }
+    }
+
+    public class ColumnDefinition
+    {
+        public string? Width { get; set; }
+    }
+
+    public class RowDefinitionCollection : List<RowDefinition>
+    {
+        public static RowDefinitionCollection Parse(string text)
+        {
+            var rows = new RowDefinitionCollection();
+            rows.AddRange(text.Split(',').Select(h => new RowDefinition { Height = h.Trim() }));
+            return rows;
+        }
+    }
+
+    public class ColumnDefinitionCollection : List<ColumnDefinition>
+    {
+        public static ColumnDefinitionCollection Parse(string text)
+        {
+            var columns = new ColumnDefinitionCollection();
+            columns.AddRange(text.Split(',').Select(w => new ColumnDefinition { Width = w.Trim() }));
+            return columns;
+        }
+    }
+
+    public class Grid : Layout
+    {
+        static readonly BindableProperty RowProperty = BindableProperty.Create("Row", typeof(int), typeof(Grid));
+        static readonly BindableProperty ColumnProperty = BindableProperty.Create("Column", typeof(int), typeof(Grid));
+
+        public RowDefinitionCollection RowDefinitions { get; set; } = new();
+        public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new();
+
+        public static void SetRow(BindableObject bindable, int value) => bindable.SetValue(RowProperty, value);
+        public static int GetRow(BindableObject bindable) => (int)bindable.GetValue(RowProperty)!;
+        public static void SetColumn(BindableObject bindable, int value) => bindable.SetValue(ColumnProperty, value);
+        public static int GetColumn(BindableObject bindable) => (int)bindable.GetValue(ColumnProperty)!;
     }
 }

@@ -32,6 +32,9 @@ namespace Microsoft.Maui.Controls
 
         public string? StyleId { get; set; }
 
+        /// <summary>The x:Name names of the XAML this element is the root of.</summary>
+        internal Dictionary<string, object>? NameScope { get; set; }
+
         public IReadOnlyList<IVisualTreeElement> GetVisualChildren() => _logicalChildren;
 
         protected internal void AddLogicalChild(Element child)
