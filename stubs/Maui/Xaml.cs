@@ -33,6 +33,17 @@ namespace Microsoft.Maui.Controls.Xaml
             new XamlLoader(view, callingType.Assembly, path).Load(view, document.Root!);
             return view;
         }
+
+        /// <summary>
+        /// Loads the XAML embedded at <paramref name="path"/> in <paramref name="assembly"/> into <paramref name="view"/>;
+        /// the host (or a test) uses it to give its Application the resources of the app's App.xaml.
+        /// </summary>
+        public static TXaml LoadFromXaml<TXaml>(this TXaml view, Assembly assembly, string path) where TXaml : notnull
+        {
+            var (resolved, document) = XamlResources.ForPath(assembly, path);
+            new XamlLoader(view, assembly, resolved).Load(view, document.Root!);
+            return view;
+        }
     }
 
     /// <summary>The .xaml files embedded in an assembly, by path and by x:Class.</summary>
@@ -181,24 +192,37 @@ namespace Microsoft.Maui.Controls.Xaml
         {
             var (ownerName, propertyName) = Split(element.Name.LocalName);
             var owner = ResolveType(element.Name.Namespace + ownerName, element);
-            var values = element.Elements().Select(Create).ToList();
             var property = owner.IsInstanceOfType(target) ? target.GetType().GetProperty(propertyName) : null;
+            var children = element.Elements().ToList();
             if (property == null)
             {
                 // An attached property (or one the stand-in leaves out): set it through the owner's setter if any.
+                var values = children.Select(Create).ToList();
                 if (values.Count == 1)
                     owner.GetMethod("Set" + propertyName, BindingFlags.Public | BindingFlags.Static)?.Invoke(null, new[] { target, values[0] });
                 return;
             }
-            if (property.PropertyType == typeof(ResourceDictionary) && !(values.Count == 1 && values[0] is ResourceDictionary))
+            if (property.PropertyType == typeof(ResourceDictionary) && !(children.Count == 1 && ElementType(children[0]) == typeof(ResourceDictionary)))
             {
                 var dictionary = (ResourceDictionary)property.GetValue(target)!;
-                foreach (var child in element.Elements())
+                foreach (var child in children)
                     AddContent(dictionary, child);
                 return;
             }
-            AssignOrAdd(target, property, values);
+            if (children.Count == 1 && property.CanWrite && property.PropertyType.IsAssignableFrom(ElementType(children[0])))
+            {
+                property.SetValue(target, Create(children[0]));
+                return;
+            }
+            // A collection: each child is added as soon as it is built, so that later children can use earlier ones.
+            AssignOrAdd(target, property, Array.Empty<object>());
+            var list = (IList)property.GetValue(target)!;
+            foreach (var child in children)
+                list.Add(Create(child));
         }
+
+        Type ElementType(XElement element) =>
+            element.Name == XamlResources.X + "Array" ? typeof(Array) : ResolveType(element.Name, element);
 
         static void AssignOrAdd(object target, PropertyInfo property, IList<object> values)
         {
