@@ -162,6 +162,24 @@ namespace EvnoNex.Repositories
             File.Delete(filePath);
         }
 
+        public void MarkAsUploaded(Form form)
+        {
+            try
+            {
+                string filePath = Path.Combine(_filledDirectory, Path.GetFileName(form.FileName ?? string.Empty));
+                string uploadedPath = Regex.Replace(filePath, @"-UP-0\.json$", "-UP-1.json");
+                if (uploadedPath != filePath && File.Exists(filePath))
+                {
+                    File.Move(filePath, uploadedPath, true);
+                    form.FileName = uploadedPath;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Error marking filled form as uploaded: {ex.Message}");
+            }
+        }
+
         #region Helper methods for JSON navigation
 
         private static bool TryGetJsonElement(JsonElement element, string propertyName, out JsonElement value)

@@ -1,4 +1,3 @@
-using EvnoNex.MVVM.ViewModels;
 using EvnoNex.Repositories.Interfaces;
 using EvnoNex.Resources.Constant;
 using EvnoNex.Services.Interfaces;
