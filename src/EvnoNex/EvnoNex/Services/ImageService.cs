@@ -202,6 +202,7 @@ namespace EvnoNex.Services
                 await using var localFileStream = File.Create(localFilePath);
                 
                 await sourceStream.CopyToAsync(localFileStream).ConfigureAwait(false);
+                await localFileStream.DisposeAsync().ConfigureAwait(false); // close the copy before compressing it
 
                 var compressedPath = await CompressImageAsync(localFilePath, 75, 2400, 2400).ConfigureAwait(false);
                 
