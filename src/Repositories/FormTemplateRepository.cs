@@ -97,7 +97,7 @@ namespace EvnoNex.Repositories
         public async Task<int> ImportForms(List<Form> forms)
         {
             int imported = 0;
-            foreach (var form in forms.Where(form => form.IsActive && !string.IsNullOrWhiteSpace(form.Title)))
+            foreach (var form in forms.Where(form => form.IsActive))
             {
                 await WriteTemplateAsync(form).ConfigureAwait(false);
                 imported++;
@@ -105,11 +105,14 @@ namespace EvnoNex.Repositories
             return imported;
         }
 
-        /// <summary>A local template is removed when the portal's list lacks it or marks it inactive.</summary>
+        /// <summary>
+        /// A local template is removed when the portal's list lacks it (same title, and same id when both have one)
+        /// or marks it inactive.
+        /// </summary>
         private static bool IsRemoved(Form template, List<Form> forms)
         {
-            var match = forms.FirstOrDefault(form =>
-                (form.Id != null && form.Id == template.Id) || form.Title == template.Title);
+            var match = forms.FirstOrDefault(form => form.Title == template.Title
+                && (form.Id == null || template.Id == null || form.Id == template.Id));
             return match == null || !match.IsActive;
         }
 
