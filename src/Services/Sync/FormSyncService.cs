@@ -105,7 +105,7 @@ namespace EvnoNex.Services
             {
                 throw new Exception(string.Format(AppResources.SyncTimeoutError, ex.Message));
             }
-            catch (HttpRequestException ex)
+            catch (HttpRequestException ex) when (ex.StatusCode is not (HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden))
             {
                 throw new Exception(string.Format(AppResources.SyncHttpError, ex.Message));
             }
@@ -124,6 +124,7 @@ namespace EvnoNex.Services
                     try
                     {
                         await _portalApiService.ExportForms(user, form);
+                        _filledFormRepository.MarkAsUploaded(form);
                         exported++;
                     }
                     catch (TaskCanceledException timeoutEx)
