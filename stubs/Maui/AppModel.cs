@@ -1,4 +1,4 @@
-// Stand-in for MAUI Essentials' AppInfo and DeviceInfo: plain values that the host (or a test) may set.
+// Stand-in for MAUI Essentials' AppInfo, DeviceInfo and DeviceDisplay: plain values that the host (or a test) may set.
 using System.Reflection;
 
 namespace Microsoft.Maui.ApplicationModel
@@ -50,6 +50,38 @@ namespace Microsoft.Maui.Devices
             public string Model => Environment.OSVersion.VersionString;
             public string Name => Environment.MachineName;
             public string Idiom => "Phone";
+        }
+    }
+
+    public readonly record struct DisplayInfo(double Width, double Height, double Density);
+
+    public class DisplayInfoChangedEventArgs : EventArgs
+    {
+        public DisplayInfoChangedEventArgs(DisplayInfo displayInfo) => DisplayInfo = displayInfo;
+
+        public DisplayInfo DisplayInfo { get; }
+    }
+
+    public static class DeviceDisplay
+    {
+        public static Screen Current { get; } = new();
+    }
+
+    /// <summary>The stand-in's screen: a phone in portrait; setting MainDisplayInfo (a rotation) raises MainDisplayInfoChanged.</summary>
+    public sealed class Screen
+    {
+        DisplayInfo _info = new(1080, 2400, 2.625);
+
+        public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged;
+
+        public DisplayInfo MainDisplayInfo
+        {
+            get => _info;
+            set
+            {
+                _info = value;
+                MainDisplayInfoChanged?.Invoke(this, new DisplayInfoChangedEventArgs(value));
+            }
         }
     }
 }

@@ -66,6 +66,9 @@ namespace Microsoft.Maui.Controls
         public event PropertyChangedEventHandler? PropertyChanged;
         public event EventHandler? BindingContextChanged;
 
+        /// <summary>The main-thread dispatcher; there is one thread here, so work runs inline.</summary>
+        public Dispatching.IDispatcher Dispatcher => Dispatching.InlineDispatcher.Instance;
+
         /// <summary>The bindings set on this object by property name, recorded and never evaluated.</summary>
         public Dictionary<string, BindingBase> Bindings { get; } = new();
 
@@ -114,11 +117,38 @@ namespace Microsoft.Maui.Controls
         public static void SetBinding(this BindableObject self, BindableProperty targetProperty, string path,
             BindingMode mode = BindingMode.Default, IValueConverter? converter = null, string? stringFormat = null) =>
             self.SetBinding(targetProperty, new Binding(path, mode, converter, stringFormat: stringFormat));
+
+        /// <summary>Records the two colours as an app-theme binding, as XAML's {AppThemeBinding} is recorded.</summary>
+        public static void SetAppThemeColor(this BindableObject self, BindableProperty targetProperty, Microsoft.Maui.Graphics.Color light, Microsoft.Maui.Graphics.Color dark) =>
+            self.SetBinding(targetProperty, new AppThemeBinding { Light = light, Dark = dark });
     }
 
     public interface IValueConverter
     {
         object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture);
         object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture);
+    }
+}
+
+namespace Microsoft.Maui.Dispatching
+{
+    public interface IDispatcher
+    {
+        bool Dispatch(Action action);
+        bool DispatchDelayed(TimeSpan delay, Action action);
+    }
+
+    /// <summary>Runs the work at once on the calling thread (a delay is not waited for).</summary>
+    internal sealed class InlineDispatcher : IDispatcher
+    {
+        public static readonly InlineDispatcher Instance = new();
+
+        public bool Dispatch(Action action)
+        {
+            action();
+            return true;
+        }
+
+        public bool DispatchDelayed(TimeSpan delay, Action action) => Dispatch(action);
     }
 }

@@ -6,15 +6,70 @@ namespace Microsoft.Maui.Controls
 {
     public class VisualElement : Element
     {
-        public bool IsVisible { get; set; } = true;
-        public bool IsEnabled { get; set; } = true;
+        public static readonly BindableProperty IsVisibleProperty = BindableProperty.Create(nameof(IsVisible), typeof(bool), typeof(VisualElement), true);
+        public static readonly BindableProperty IsEnabledProperty = BindableProperty.Create(nameof(IsEnabled), typeof(bool), typeof(VisualElement), true);
+        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(VisualElement));
+
+        public event EventHandler? Loaded;
+        public event EventHandler? Unloaded;
+
+        public bool IsVisible
+        {
+            get => (bool)GetValue(IsVisibleProperty)!;
+            set => SetValue(IsVisibleProperty, value);
+        }
+
+        public bool IsEnabled
+        {
+            get => (bool)GetValue(IsEnabledProperty)!;
+            set => SetValue(IsEnabledProperty, value);
+        }
+
+        public Color? BackgroundColor
+        {
+            get => (Color?)GetValue(BackgroundColorProperty);
+            set => SetValue(BackgroundColorProperty, value);
+        }
+
+        public int ZIndex { get; set; }
+        public double WidthRequest { get; set; } = -1;
+        public double HeightRequest { get; set; } = -1;
         public ResourceDictionary Resources { get; set; } = new();
         public Style? Style { get; set; }
         public IList<TriggerBase> Triggers { get; } = new List<TriggerBase>();
+        public bool IsFocused { get; private set; }
+
+        public bool Focus() => IsFocused = true;
+
+        public void Unfocus() => IsFocused = false;
+
+        /// <summary>What the platform does when the element enters the window: raises Loaded here and inside.</summary>
+        public void SendLoaded() => Raise(this, e => e.Loaded);
+
+        /// <summary>What the platform does when the element leaves the window: raises Unloaded here and inside.</summary>
+        public void SendUnloaded() => Raise(this, e => e.Unloaded);
+
+        static void Raise(VisualElement element, Func<VisualElement, EventHandler?> handler)
+        {
+            handler(element)?.Invoke(element, EventArgs.Empty);
+            foreach (var child in element.GetVisualChildren().OfType<VisualElement>())
+                Raise(child, handler);
+        }
+    }
+
+    public static class ViewExtensions
+    {
+        public static void InvalidateMeasure(this VisualElement view) { }
     }
 
     public class View : VisualElement, IView
     {
+        public View() => GestureRecognizers = new ElementCollection<IGestureRecognizer>(this);
+
+        public Thickness Margin { get; set; }
+        public LayoutOptions HorizontalOptions { get; set; } = LayoutOptions.Fill;
+        public LayoutOptions VerticalOptions { get; set; } = LayoutOptions.Fill;
+        public IList<IGestureRecognizer> GestureRecognizers { get; }
     }
 
     [ContentProperty(nameof(Children))]
@@ -24,14 +79,23 @@ namespace Microsoft.Maui.Controls
 
         public IList<IView> Children { get; }
 
+        public Thickness Padding { get; set; }
+
         public void Add(IView child) => Children.Add(child);
+
+        public bool Remove(IView child) => Children.Remove(child);
     }
 
-    public class StackLayout : Layout { }
+    public class StackLayout : Layout
+    {
+        public double Spacing { get; set; }
+    }
 
     public class HorizontalStackLayout : StackLayout { }
 
     public class VerticalStackLayout : StackLayout { }
+
+    public class AbsoluteLayout : Layout { }
 
     [ContentProperty(nameof(Content))]
     public class ContentView : View
@@ -54,13 +118,24 @@ namespace Microsoft.Maui.Controls
 
     public class Page : VisualElement
     {
-        public string? Title { get; set; }
+        public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Page));
 
-        /// <summary>The last alert shown, as (title, message).</summary>
+        public string? Title
+        {
+            get => (string?)GetValue(TitleProperty);
+            set => SetValue(TitleProperty, value);
+        }
+
+        public IList<ToolbarItem> ToolbarItems { get; } = new List<ToolbarItem>();
+
+        /// <summary>The last alert or prompt shown, as (title, message).</summary>
         public (string Title, string Message)? LastAlert { get; private set; }
 
         /// <summary>What the next alert with two buttons answers; a test sets it beforehand.</summary>
         public bool AlertAnswer { get; set; } = true;
+
+        /// <summary>What the user types in the next prompt (null: the user cancels); a test sets it beforehand.</summary>
+        public string? PromptAnswer { get; set; } = string.Empty;
 
         public Task DisplayAlert(string title, string message, string cancel)
         {
@@ -73,6 +148,28 @@ namespace Microsoft.Maui.Controls
             LastAlert = (title, message);
             return Task.FromResult(AlertAnswer);
         }
+
+        public Task<string?> DisplayPromptAsync(string title, string message, string accept = "OK", string cancel = "Cancel",
+            string? placeholder = null, int maxLength = -1, Keyboard? keyboard = null, string initialValue = "")
+        {
+            LastAlert = (title, message);
+            return Task.FromResult(PromptAnswer);
+        }
+
+        /// <summary>What the platform does when the page is shown.</summary>
+        public void SendAppearing() => OnAppearing();
+
+        /// <summary>What the platform does when the page is hidden.</summary>
+        public void SendDisappearing() => OnDisappearing();
+
+        /// <summary>What the device's back button does: true when the page handled it.</summary>
+        public bool SendBackButtonPressed() => OnBackButtonPressed();
+
+        protected virtual void OnAppearing() { }
+
+        protected virtual void OnDisappearing() { }
+
+        protected virtual bool OnBackButtonPressed() => false;
     }
 
     [ContentProperty(nameof(Content))]
@@ -94,9 +191,33 @@ namespace Microsoft.Maui.Controls
         }
     }
 
+    public class MenuItem : Element
+    {
+        public event EventHandler? Clicked;
+
+        public string? Text { get; set; }
+
+        /// <summary>What a tap does: raises Clicked.</summary>
+        public void SendClicked() => Clicked?.Invoke(this, EventArgs.Empty);
+    }
+
+    public class ToolbarItem : MenuItem { }
+
     public class Label : View
     {
-        public string? Text { get; set; }
+        public static readonly BindableProperty TextProperty = BindableProperty.Create(nameof(Text), typeof(string), typeof(Label));
+
+        public string? Text
+        {
+            get => (string?)GetValue(TextProperty);
+            set => SetValue(TextProperty, value);
+        }
+
+        public double FontSize { get; set; }
+        public FontAttributes FontAttributes { get; set; }
+        public Color? TextColor { get; set; }
+        public LineBreakMode LineBreakMode { get; set; }
+        public TextAlignment HorizontalTextAlignment { get; set; }
     }
 
     public class TextChangedEventArgs : EventArgs
@@ -125,6 +246,9 @@ namespace Microsoft.Maui.Controls
         }
 
         public string? Placeholder { get; set; }
+        public Keyboard Keyboard { get; set; } = Keyboard.Default;
+        public double FontSize { get; set; }
+        public TextAlignment HorizontalTextAlignment { get; set; }
     }
 
     public class Entry : InputView { }
@@ -225,15 +349,52 @@ namespace Microsoft.Maui.Controls
         }
     }
 
-    public class CollectionView : View
+    /// <summary>A drop-down list: setting SelectedIndex (or SelectedItem) raises SelectedIndexChanged.</summary>
+    public class Picker : View
     {
-        public System.Collections.IEnumerable? ItemsSource { get; set; }
-        public DataTemplate? ItemTemplate { get; set; }
+        public static readonly BindableProperty SelectedIndexProperty = BindableProperty.Create(nameof(SelectedIndex), typeof(int), typeof(Picker), -1,
+            propertyChanged: (b, o, n) => ((Picker)b).SelectedIndexChanged?.Invoke(b, EventArgs.Empty));
+
+        public event EventHandler? SelectedIndexChanged;
+
+        public string? Title { get; set; }
+        public System.Collections.IList? ItemsSource { get; set; }
+        public double FontSize { get; set; }
+        public TextAlignment HorizontalTextAlignment { get; set; }
+
+        public int SelectedIndex
+        {
+            get => (int)GetValue(SelectedIndexProperty)!;
+            set => SetValue(SelectedIndexProperty, value);
+        }
+
+        public object? SelectedItem
+        {
+            get => SelectedIndex >= 0 && SelectedIndex < (ItemsSource?.Count ?? 0) ? ItemsSource![SelectedIndex] : null;
+            set => SelectedIndex = ItemsSource?.IndexOf(value) ?? -1;
+        }
     }
+
+    public class ActivityIndicator : View
+    {
+        public static readonly BindableProperty IsRunningProperty = BindableProperty.Create(nameof(IsRunning), typeof(bool), typeof(ActivityIndicator));
+
+        public bool IsRunning
+        {
+            get => (bool)GetValue(IsRunningProperty)!;
+            set => SetValue(IsRunningProperty, value);
+        }
+    }
+
+    public class ProgressBar : View { }
+
+    public class BoxView : View { }
 
     public abstract class ImageSource
     {
         public static ImageSource FromFile(string file) => new FileImageSource { File = file };
+
+        public static implicit operator ImageSource(string source) => FromFile(source);
     }
 
     public sealed class FileImageSource : ImageSource
@@ -267,17 +428,16 @@ namespace Microsoft.Maui.Controls
 
 namespace Microsoft.Maui.Controls.Shapes
 {
-    public class RoundRectangle : BindableObject
+    public abstract class Shape : BindableObject
+    {
+        /// <summary>A border's StrokeShape as XAML writes it: "RoundRectangle 12".</summary>
+        public static Shape Parse(string text) =>
+            new RoundRectangle { CornerRadius = CornerRadius.Parse(text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Last()) };
+    }
+
+    public class RoundRectangle : Shape
     {
         public CornerRadius CornerRadius { get; set; }
-    }
-}
-
-namespace Microsoft.Maui
-{
-    public readonly record struct CornerRadius(double TopLeft, double TopRight, double BottomLeft, double BottomRight)
-    {
-        public CornerRadius(double uniformRadius) : this(uniformRadius, uniformRadius, uniformRadius, uniformRadius) { }
     }
 }
 
@@ -289,7 +449,6 @@ namespace Microsoft.Maui.Controls
 
         public string? Text { get; set; }
         public ImageSource? ImageSource { get; set; }
-        public Color? BackgroundColor { get; set; }
         public System.Windows.Input.ICommand? Command { get; set; }
         public object? CommandParameter { get; set; }
 
@@ -306,6 +465,11 @@ namespace Microsoft.Maui.Controls
     public class Border : View
     {
         View? _content;
+
+        public Brush? Stroke { get; set; }
+        public Shapes.Shape? StrokeShape { get; set; }
+        public double StrokeThickness { get; set; } = 1;
+        public Thickness Padding { get; set; }
 
         public View? Content
         {
@@ -347,12 +511,20 @@ namespace Microsoft.Maui.Controls
 
     public class RowDefinition
     {
-        public string? Height { get; set; }
+        public RowDefinition() { }
+
+        public RowDefinition(GridLength height) => Height = height;
+
+        public GridLength Height { get; set; } = GridLength.Star;
     }
 
     public class ColumnDefinition
     {
-        public string? Width { get; set; }
+        public ColumnDefinition() { }
+
+        public ColumnDefinition(GridLength width) => Width = width;
+
+        public GridLength Width { get; set; } = GridLength.Star;
     }
 
     public class RowDefinitionCollection : List<RowDefinition>
@@ -360,7 +532,7 @@ namespace Microsoft.Maui.Controls
         public static RowDefinitionCollection Parse(string text)
         {
             var rows = new RowDefinitionCollection();
-            rows.AddRange(text.Split(',').Select(h => new RowDefinition { Height = h.Trim() }));
+            rows.AddRange(text.Split(',').Select(h => new RowDefinition(GridLength.Parse(h))));
             return rows;
         }
     }
@@ -370,7 +542,7 @@ namespace Microsoft.Maui.Controls
         public static ColumnDefinitionCollection Parse(string text)
         {
             var columns = new ColumnDefinitionCollection();
-            columns.AddRange(text.Split(',').Select(w => new ColumnDefinition { Width = w.Trim() }));
+            columns.AddRange(text.Split(',').Select(w => new ColumnDefinition(GridLength.Parse(w))));
             return columns;
         }
     }
@@ -379,13 +551,33 @@ namespace Microsoft.Maui.Controls
     {
         static readonly BindableProperty RowProperty = BindableProperty.Create("Row", typeof(int), typeof(Grid));
         static readonly BindableProperty ColumnProperty = BindableProperty.Create("Column", typeof(int), typeof(Grid));
+        static readonly BindableProperty RowSpanProperty = BindableProperty.Create("RowSpan", typeof(int), typeof(Grid), 1);
+        static readonly BindableProperty ColumnSpanProperty = BindableProperty.Create("ColumnSpan", typeof(int), typeof(Grid), 1);
 
         public RowDefinitionCollection RowDefinitions { get; set; } = new();
         public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new();
+        public double RowSpacing { get; set; }
+        public double ColumnSpacing { get; set; }
 
         public static void SetRow(BindableObject bindable, int value) => bindable.SetValue(RowProperty, value);
         public static int GetRow(BindableObject bindable) => (int)bindable.GetValue(RowProperty)!;
         public static void SetColumn(BindableObject bindable, int value) => bindable.SetValue(ColumnProperty, value);
         public static int GetColumn(BindableObject bindable) => (int)bindable.GetValue(ColumnProperty)!;
+        public static void SetRowSpan(BindableObject bindable, int value) => bindable.SetValue(RowSpanProperty, value);
+        public static void SetColumnSpan(BindableObject bindable, int value) => bindable.SetValue(ColumnSpanProperty, value);
+    }
+
+    public static class GridExtensions
+    {
+        /// <summary>Adds a child to a grid in the given cell.</summary>
+        public static void Add(this Grid grid, IView view, int column = 0, int row = 0)
+        {
+            if (view is BindableObject bindable)
+            {
+                Grid.SetColumn(bindable, column);
+                Grid.SetRow(bindable, row);
+            }
+            grid.Children.Add(view);
+        }
     }
 }

@@ -28,7 +28,20 @@ namespace Microsoft.Maui.Controls
     {
         readonly List<Element> _logicalChildren = new();
 
+        IElementHandler? _handler;
+
         public Element? Parent { get; set; }
+
+        /// <summary>The platform's handler; a test sets it (or sets it back to null) to raise OnHandlerChanged.</summary>
+        public IElementHandler? Handler
+        {
+            get => _handler;
+            set
+            {
+                _handler = value;
+                OnHandlerChanged();
+            }
+        }
 
         public string? StyleId { get; set; }
 
@@ -49,6 +62,8 @@ namespace Microsoft.Maui.Controls
             if (_logicalChildren.Remove(child))
                 child.Parent = null;
         }
+
+        protected virtual void OnHandlerChanged() { }
 
         protected override void OnBindingContextChanged()
         {
@@ -108,7 +123,7 @@ namespace Microsoft.Maui.Controls
         }
     }
 
-    public class Application : Element
+    public class Application : Element, IApplication
     {
         public Application() => Current = this;
 
@@ -117,6 +132,25 @@ namespace Microsoft.Maui.Controls
         public ResourceDictionary Resources { get; set; } = new();
 
         public IList<Window> Windows { get; } = new List<Window>();
+
+        /// <summary>The page of the app's window (set when the app starts).</summary>
+        public Page? MainPage { get; set; }
+
+        /// <summary>What the platform does when the app starts: creates the window, calls OnStart, shows the page.</summary>
+        public Window SendStart(IActivationState? activationState = null)
+        {
+            var window = CreateWindow(activationState);
+            Windows.Add(window);
+            MainPage = window.Page;
+            OnStart();
+            MainPage?.SendAppearing();
+            return window;
+        }
+
+        protected virtual Window CreateWindow(IActivationState? activationState) =>
+            new(MainPage ?? throw new InvalidOperationException("Set MainPage or override CreateWindow."));
+
+        protected virtual void OnStart() { }
     }
 
     public class Window : Element

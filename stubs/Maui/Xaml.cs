@@ -423,8 +423,17 @@ namespace Microsoft.Maui.Controls.Xaml
             throw new XamlParseException($"Type {name.LocalName} not found in {uri} (line {((System.Xml.IXmlLineInfo)element).LineNumber}).");
         }
 
-        object? ConvertValue(object? value, Type type, XElement element) =>
-            value is string text && type != typeof(string) && type != typeof(object) ? ConvertText(text, type, element) : value;
+        object? ConvertValue(object? value, Type type, XElement element)
+        {
+            if (value is string text && type != typeof(string) && type != typeof(object))
+                return ConvertText(text, type, element);
+            // A value of another type (a Color resource for a Brush property) goes through the type's implicit conversion.
+            if (value != null && !type.IsInstanceOfType(value)
+                && type.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m =>
+                       m.Name == "op_Implicit" && m.ReturnType == type && m.GetParameters()[0].ParameterType.IsInstanceOfType(value)) is { } implicitOp)
+                return implicitOp.Invoke(null, new[] { value });
+            return value;
+        }
 
         object? ConvertText(string text, Type type, XElement element)
         {
@@ -444,6 +453,9 @@ namespace Microsoft.Maui.Controls.Xaml
                 return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             if (type.GetMethod("Parse", new[] { typeof(string) }) is { IsStatic: true } parse)
                 return parse.Invoke(null, new object[] { text });
+            // A type made from another one (a Brush from a colour name): convert the text to that one first.
+            if (type.GetMethods(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(m => m.Name == "op_Implicit" && m.ReturnType == type) is { } implicitOp)
+                return implicitOp.Invoke(null, new[] { ConvertText(text, implicitOp.GetParameters()[0].ParameterType, element) });
             throw new XamlParseException($"Cannot convert \"{text}\" to {type.Name}.");
         }
 
