@@ -105,7 +105,8 @@ namespace Microsoft.Maui.Controls.Xaml
                 return element.Value;
             if (element.Name == XamlResources.X + "Array")
             {
-                var itemType = ResolveType(element, (string)element.Attribute("Type")!);
+                var typeName = (string)element.Attribute("Type")!;
+                var itemType = IsMarkup(typeName) ? (Type)ProvideValue(MarkupExtension.Parse(typeName), element, null)! : ResolveType(element, typeName);
                 var items = element.Elements().Select(Create).ToArray();
                 var array = Array.CreateInstance(itemType, items.Length);
                 Array.Copy(items, array, items.Length);
