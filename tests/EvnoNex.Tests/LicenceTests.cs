@@ -20,7 +20,7 @@ public class LicenceTests
         </package>
         """;
 
-    sealed class Registry(Func<Uri, HttpResponseMessage> answer) : HttpMessageHandler
+    internal sealed class Registry(Func<Uri, HttpResponseMessage> answer) : HttpMessageHandler
     {
         public List<Uri> Asked { get; } = new();
 

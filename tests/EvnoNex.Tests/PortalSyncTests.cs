@@ -44,8 +44,8 @@ public sealed class PortalFixture : IDisposable
             throw new TimeoutException("The portal replacement did not start.");
     }
 
-    /// <summary>The portal services registered as MauiProgram registers them.</summary>
-    public ServiceProvider Services(ApiSettings? settings = null)
+    /// <summary>The portal services registered as MauiProgram registers them, and those a test adds.</summary>
+    public ServiceProvider Services(ApiSettings? settings = null, Action<IServiceCollection>? more = null)
     {
         var services = new ServiceCollection();
         services.AddSingleton(settings ?? new ApiSettings { BaseUrl = Url });
@@ -58,6 +58,7 @@ public sealed class PortalFixture : IDisposable
         services.AddHttpClient<IPortalApiService, PortalApiService>((provider, client) =>
             client.BaseAddress = new Uri(provider.GetRequiredService<ApiSettings>().BaseUrl))
             .AddHttpMessageHandler<AuthenticationDelegatingHandler>();
+        more?.Invoke(services);
         return services.BuildServiceProvider();
     }
 
