@@ -1,6 +1,8 @@
 // Stand-in for MAUI's item views (Microsoft.Maui.Controls): CollectionView and CarouselView keep their items and
-// template; setting SelectedItem raises SelectionChanged and setting Position raises PositionChanged. Nothing is drawn.
+// template and make a view from the template for each item of ItemsSource (kept up to date with an observable source);
+// setting SelectedItem raises SelectionChanged and setting Position raises PositionChanged. Nothing is drawn.
 using System.Collections;
+using System.Collections.Specialized;
 
 namespace Microsoft.Maui.Controls
 {
@@ -41,7 +43,11 @@ namespace Microsoft.Maui.Controls
 
     public class ItemsView : View
     {
-        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ItemsView));
+        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ItemsView),
+            propertyChanged: (b, o, n) => ((ItemsView)b).OnItemsSourceChanged(o as IEnumerable, n as IEnumerable));
+
+        readonly List<Element> _itemViews = new();
+        DataTemplate? _itemTemplate;
 
         public IEnumerable? ItemsSource
         {
@@ -49,7 +55,43 @@ namespace Microsoft.Maui.Controls
             set => SetValue(ItemsSourceProperty, value);
         }
 
-        public DataTemplate? ItemTemplate { get; set; }
+        public DataTemplate? ItemTemplate
+        {
+            get => _itemTemplate;
+            set
+            {
+                _itemTemplate = value;
+                CreateItemViews();
+            }
+        }
+
+        void OnItemsSourceChanged(IEnumerable? oldItems, IEnumerable? newItems)
+        {
+            if (oldItems is INotifyCollectionChanged oldCollection)
+                oldCollection.CollectionChanged -= OnItemsChanged;
+            if (newItems is INotifyCollectionChanged newCollection)
+                newCollection.CollectionChanged += OnItemsChanged;
+            CreateItemViews();
+        }
+
+        void OnItemsChanged(object? sender, NotifyCollectionChangedEventArgs e) => CreateItemViews();
+
+        /// <summary>Makes a view from ItemTemplate for each item (its BindingContext), as the control shows them.</summary>
+        void CreateItemViews()
+        {
+            foreach (var view in _itemViews)
+                RemoveLogicalChild(view);
+            _itemViews.Clear();
+            foreach (var item in ItemsSource ?? Array.Empty<object>())
+            {
+                var template = ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, this) : ItemTemplate;
+                if (template?.CreateContent() is not Element view)
+                    continue;
+                view.BindingContext = item;
+                _itemViews.Add(view);
+                AddLogicalChild(view);
+            }
+        }
 
         /// <summary>Scrolling moves nothing here.</summary>
         public void ScrollTo(object item, object? group = null, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) { }

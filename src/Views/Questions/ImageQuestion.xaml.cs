@@ -17,13 +17,13 @@ public partial class ImageQuestion : ContentView
 		if (BindingContext is not ViewModels.SurveyViewModel vm) return;
 		bool button_enabler;
 
-		button_enabler = await vm.CheckAndAskPermission(Resources.Enums.NeededPermissions.camera);
+		button_enabler = await vm.CheckAndAskPermission(EvnoNex.Resources.Enums.NeededPermissions.camera);
 
 		CameraBtn.IsEnabled = button_enabler;
 		CameraErrorLabel.IsVisible = !button_enabler;
 		CameraPermissionButton.IsVisible = !button_enabler;
 
-		button_enabler = await vm.CheckAndAskPermission(Resources.Enums.NeededPermissions.read_files);
+		button_enabler = await vm.CheckAndAskPermission(EvnoNex.Resources.Enums.NeededPermissions.read_files);
 		FileBtn.IsEnabled = button_enabler;
 	}
 

@@ -1,4 +1,3 @@
-using EvnoNex.Resources.Strings;
 using EvnoNex.ViewModels;
 
 namespace EvnoNex.Views.Questions;

@@ -1,0 +1,129 @@
+using System.Text;
+using EvnoNex.Models;
+using EvnoNex.Repositories;
+using EvnoNex.Repositories.Interfaces;
+using EvnoNex.Resources.Constant;
+using EvnoNex.Services;
+using EvnoNex.Services.Interfaces;
+using EvnoNex.ViewModels;
+using EvnoNex.Views;
+using EvnoNex.Views.Questions;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls.Hosting;
+using Microsoft.Maui.Controls.Xaml;
+using Microsoft.Maui.Hosting;
+
+namespace EvnoNex.Tests;
+
+/// <summary>
+/// The app as MauiProgram joins the survey (services, App.xaml's resources, Shell and its survey routes),
+/// with the survey page opened on a form template.
+/// </summary>
+internal sealed class SurveyApp
+{
+    public SurveyApp()
+    {
+        var builder = MauiApp.CreateBuilder();
+        builder.UseMauiApp<Application>();
+        var services = builder.Services;
+        services.AddTransient<IPermissionService, PermissionService>();
+        services.AddTransient<ILocationService, LocationService>();
+        services.AddTransient<IImageService, ImageService>();
+        services.AddTransient<IFileOperationService, FileOperationService>();
+        services.AddTransient<IQuestionValidationService, QuestionValidationService>();
+        services.AddTransient<IQuestionResultService, QuestionResultService>();
+        services.AddTransient<IFormNavigationService, FormNavigationService>();
+        services.AddTransient<ISurveyStateService, SurveyStateService>();
+        services.AddTransient<IQuestionViewService, QuestionViewService>();
+        services.AddSingleton<IDeviceSettingsService, DeviceSettingsService>();
+        services.AddTransient<IQuestionFactory, QuestionFactory>();
+        services.AddTransient<ICollectionQuestionService, CollectionQuestionService>();
+        services.AddSingleton<IIpsService>(new IpsService(DirectoryConst.IpsDatabasePath, DirectoryConst.IPS_DATABASE_ASSET_NAME));
+        services.AddSingleton(new ApiSettings());
+        services.AddSingleton(new LicenseSpringSettings());
+        services.AddSingleton<ILicenseSpringService, LicenseSpringService>();
+        services.AddSingleton<IEnvironmentApiService, EnvironmentApiService>();
+        services.AddSingleton<IAuthenticationStateService, AuthenticationStateService>();
+        services.AddSingleton<IQuestionImageService, QuestionImageService>();
+        services.AddTransient<AuthenticationDelegatingHandler>();
+        services.AddHttpClient<IPortalApiService, PortalApiService>().AddHttpMessageHandler<AuthenticationDelegatingHandler>();
+        services.AddTransient<IFormTemplateRepository, FormTemplateRepository>();
+        services.AddTransient<IFilledFormRepository, FilledFormRepository>();
+        services.AddScoped<SurveyViewModel>();
+        services.AddTransient<SurveyPage>();
+        builder.Build().Services.GetRequiredService<Application>().LoadFromXaml(typeof(AppSettings).Assembly, "App.xaml");
+
+        Shell = new Shell();
+        Routing.RegisterRoute("SurveyPage", typeof(SurveyPage));
+        Routing.RegisterRoute("Barcodescanner", typeof(BarcodeScannerPage));
+        Routing.RegisterRoute("FullscreenImage", typeof(FullscreenImagePage));
+    }
+
+    public Shell Shell { get; }
+    public SurveyPage Page { get; private set; } = null!;
+    public SurveyViewModel Vm => (SurveyViewModel)Page.BindingContext!;
+
+    /// <summary>Saves the template as an import does, then opens it as the home page does (or continues its backup).</summary>
+    public async Task Start(string templateJson, bool continueBackup = false)
+    {
+        var title = (await new FormTemplateRepository().AddFormTemplateAsync(new MemoryStream(Encoding.UTF8.GetBytes(templateJson)), "form.json"))!;
+        var query = new Dictionary<string, object> { ["formFileName"] = title, ["cleanup"] = "True", ["LoadBackup"] = continueBackup ? "True" : "False" };
+        if (!continueBackup)
+            query["questionIndex"] = "0";
+        await Shell.GoToAsync("SurveyPage", query);
+        Page = (SurveyPage)Shell.CurrentPage!;
+        await Until(() => Vm.CurrentQuestionView != null);
+    }
+
+    public T View<T>() where T : ContentView => Assert.IsType<T>(Vm.CurrentQuestionView);
+
+    public void Next() => PageButton("NextBtnTxt").SendClicked();
+
+    public void Back() => PageButton("BackBtnTxt").SendClicked();
+
+    private Button PageButton(string textBinding) =>
+        Page.Find<Button>().Single(b => b.Bindings.TryGetValue("Text", out var text) && ((Binding)text).Path == textBinding);
+
+    /// <summary>Does what the page's {Binding CurrentQuestionView} does, then what showing it does (Loaded).</summary>
+    public void ShowQuestionInPage()
+    {
+        var host = Page.Find<ContentView>().Single(c => c.Bindings.ContainsKey("Content"));
+        host.Content = Vm.CurrentQuestionView;
+        host.Content!.SendLoaded();
+    }
+
+    /// <summary>Finishes on the last question and reads the filled form saved under the given ID, as FilledFormRepository lists it.</summary>
+    public async Task<Form> Finish(string id)
+    {
+        Next();
+        await Until(() => Shell.CurrentPage != Page);
+        var repository = new FilledFormRepository(new FileOperationService(new FormTemplateRepository()));
+        var file = repository.GetFilledForms().Single(f => f.Name == id).FullFilename;
+        return await Form.LoadSavedFormAsync(Path.Combine(DirectoryConst.FilledDirectory, file!));
+    }
+
+    /// <summary>Waits for work the user's action started and did not wait for (file I/O, async handlers).</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500; i++)
+        {
+            try
+            {
+                if (condition())
+                    return;
+            }
+            catch (Exception)
+            {
+                // The views are being rebuilt by that work: look again.
+            }
+            await Task.Delay(20);
+        }
+        Assert.Fail("The expected state was not reached.");
+    }
+}
+
+internal static class ElementSearch
+{
+    public static IEnumerable<T> Find<T>(this Element root) => root.GetVisualTreeDescendants().OfType<T>();
+}
