@@ -93,13 +93,13 @@ internal sealed class SurveyApp
         host.Content!.SendLoaded();
     }
 
-    /// <summary>Finishes on the last question and reads the filled form saved under the given ID, as FilledFormRepository lists it.</summary>
-    public async Task<Form> Finish(string id)
+    /// <summary>Finishes on the last question and reads the filled form of that type (form title), as FilledFormRepository lists it.</summary>
+    public async Task<Form> Finish(string type)
     {
         Next();
         await Until(() => Shell.CurrentPage != Page);
         var repository = new FilledFormRepository(new FileOperationService(new FormTemplateRepository()));
-        var file = repository.GetFilledForms().Single(f => f.Name == id).FullFilename;
+        var file = repository.GetFilledForms().Single(f => f.Type == type).FullFilename;
         return await Form.LoadSavedFormAsync(Path.Combine(DirectoryConst.FilledDirectory, file!));
     }
 

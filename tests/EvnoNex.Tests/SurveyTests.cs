@@ -72,8 +72,8 @@ public class SurveyTests
 
         app.View<InvalidQuestion>();
         Assert.Equal(AppResources.Finish, app.Vm.NextBtnTxt);
-        var form = await app.Finish("P12");
-        Assert.Equal("Inventaire", form.Title);
+        var form = await app.Finish("Inventaire");
+        Assert.Contains("EvnoNex_ID-P12-TYPE-Inventaire-DATE-", form.FileName);
         Assert.Equal(new object?[] { "P12", "24", "3.5", "2024-06-01", "Mixte" }, form.Questions.Take(5).Select(q => q.Result));
         Assert.Equal(new[] { "Bois", "Faune" }, (ObservableCollection<string>)form.Questions[5].Result!);
         Assert.Equal(new[] { "C", "A", "B" }, (ObservableCollection<string>)form.Questions[6].Result!);
@@ -140,7 +140,7 @@ public class SurveyTests
         await app.Vm.SkipCollectionCommand.ExecuteAsync(null);
         Assert.Equal("fin", app.Vm.CurrentQuestion!.Name);
 
-        var form = await app.Finish("C1");
+        var form = await app.Finish("Arbres");
         var trees = form.Questions.Where(q => q.Name == "essence").ToList();
         Assert.Equal(new object?[] { "ERS", "BOJ" }, trees.Select(q => q.Result));
         Assert.Equal(new[] { 0, 1 }, trees.Select(q => q.GetExtensionValue<int>("_collectionInstance")));
