@@ -402,7 +402,10 @@ namespace Microsoft.Maui.Controls.Xaml
                 assemblies = assemblyName == null ? assemblies.Prepend(_assembly) : new[] { Assembly.Load(assemblyName) };
             }
             else if (uri.Contains("/maui/toolkit"))
+            {
                 namespaces = new[] { "CommunityToolkit.Maui.Views", "CommunityToolkit.Maui.Converters", "CommunityToolkit.Maui.Behaviors" };
+                assemblies = assemblies.Append(Assembly.Load("CommunityToolkit.Maui")); // loaded even before the app's code touches it
+            }
             else if (uri == MauiNamespace || uri.Length == 0)
                 namespaces = MauiClrNamespaces;
             else if (uri == XamlResources.X.NamespaceName)
