@@ -17,12 +17,14 @@ using Microsoft.Maui.Hosting;
 namespace EvnoNex.Tests;
 
 /// <summary>
-/// The app as MauiProgram joins the survey (services, App.xaml's resources, Shell and its survey routes),
-/// with the survey page opened on a form template.
+/// The app as MauiProgram joins the survey and the home tab (services, App.xaml's resources, Shell and its survey
+/// routes), with the survey page opened on a form template; a test may add or replace services.
 /// </summary>
 internal sealed class SurveyApp
 {
-    public SurveyApp()
+    private readonly Application _app;
+
+    public SurveyApp(Action<IServiceCollection>? more = null)
     {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<Application>();
@@ -52,7 +54,12 @@ internal sealed class SurveyApp
         services.AddTransient<IFilledFormRepository, FilledFormRepository>();
         services.AddScoped<SurveyViewModel>();
         services.AddTransient<SurveyPage>();
-        builder.Build().Services.GetRequiredService<Application>().LoadFromXaml(typeof(AppSettings).Assembly, "App.xaml");
+        services.AddTransient<FormSyncService>();
+        services.AddSingleton<MainPageViewModel>();
+        services.AddSingleton<MainPage>();
+        more?.Invoke(services);
+        Services = builder.Build().Services;
+        _app = Services.GetRequiredService<Application>().LoadFromXaml(typeof(AppSettings).Assembly, "App.xaml");
 
         Shell = new Shell();
         Routing.RegisterRoute("SurveyPage", typeof(SurveyPage));
@@ -60,6 +67,7 @@ internal sealed class SurveyApp
         Routing.RegisterRoute("FullscreenImage", typeof(FullscreenImagePage));
     }
 
+    public IServiceProvider Services { get; }
     public Shell Shell { get; }
     public SurveyPage Page { get; private set; } = null!;
     public SurveyViewModel Vm => (SurveyViewModel)Page.BindingContext!;
@@ -72,8 +80,24 @@ internal sealed class SurveyApp
         if (!continueBackup)
             query["questionIndex"] = "0";
         await Shell.GoToAsync("SurveyPage", query);
+        await OnSurveyPage();
+    }
+
+    /// <summary>The survey page shown, once its question is on it (another than the one <paramref name="left"/>).</summary>
+    public async Task OnSurveyPage(ContentView? left = null)
+    {
+        await Until(() => Shell.CurrentPage is SurveyPage);
         Page = (SurveyPage)Shell.CurrentPage!;
-        await Until(() => Vm.CurrentQuestionView != null);
+        await Until(() => Vm.CurrentQuestionView is { } shown && shown != left);
+    }
+
+    /// <summary>Opens the app's window on the home tab, as AppShell does; the page loads its list once shown.</summary>
+    public MainPage Home()
+    {
+        Shell.Items.Add(new TabBar { Items = { new Tab { Items = { new ShellContent { ContentTemplate = new DataTemplate(typeof(MainPage)) } } } } });
+        _app.Windows.Add(new Window(Shell));
+        Shell.SendAppearing();
+        return (MainPage)Shell.CurrentPage!;
     }
 
     public T View<T>() where T : ContentView => Assert.IsType<T>(Vm.CurrentQuestionView);
