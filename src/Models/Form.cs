@@ -21,6 +21,12 @@ namespace EvnoNex.Models
 
         public string? Version { get; set; }
 
+        /// <summary>When the survey of this filled form started.</summary>
+        public DateTime? CreatedTime { get; set; }
+
+        /// <summary>When an answer was last edited after the survey (EditAnswerPage).</summary>
+        public DateTime? UpdatedTime { get; set; }
+
         /// <summary>File this form was loaded from (set by <see cref="LoadSavedFormAsync"/>).</summary>
         [JsonIgnore]
         public string? FileName { get; set; }

@@ -108,6 +108,7 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
                 var fromBackup = query.TryGetValue("LoadBackup", out var loadBackup) && loadBackup as string == "True";
                 _formFileName = query.TryGetValue("formFileName", out var name) ? (string)name : AppSettings.BackedFormName;
                 var form = fromBackup ? await Form.LoadSavedFormAsync(BackupPath) : _formTemplateRepository.GetFormTemplate(_formFileName)!;
+                form.CreatedTime ??= DateTime.Now;
                 _collectionQuestionService.ExpandCollectionQuestions(form);
                 ResetViews(form.Questions.Count);
                 _formNavigationService.Initialize(form, index);
@@ -283,7 +284,7 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
     }
 
     /// <summary>Shows a stored answer in its view (the select and stem views read it themselves).</summary>
-    private static void RestoreResult(ContentView view, object? result)
+    internal static void RestoreResult(ContentView view, object? result)
     {
         switch (view)
         {
@@ -358,5 +359,5 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
     }
 
     /// <summary>The shape FilledFormRepository, FileOperationService and Form.LoadSavedFormAsync read.</summary>
-    private static string Serialize(Form form) => JsonSerializer.Serialize(new { form }, QuestionModel.JsonOptions);
+    internal static string Serialize(Form form) => JsonSerializer.Serialize(new { form }, QuestionModel.JsonOptions);
 }

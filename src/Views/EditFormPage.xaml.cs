@@ -6,8 +6,10 @@ namespace EvnoNex.Views;
 
 public partial class EditFormPage : ContentPage
 {
-    private sealed partial class cp
+    private sealed partial class StringTemplateLoader
     {
+        internal EditFormPage? root;
+
         internal object LoadDataTemplate()
         {
             var border = new Border

@@ -506,7 +506,13 @@ namespace Microsoft.Maui.Controls
 
     public class Image : View
     {
-        public ImageSource? Source { get; set; }
+        public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(ImageSource), typeof(Image));
+
+        public ImageSource? Source
+        {
+            get => (ImageSource?)GetValue(SourceProperty);
+            set => SetValue(SourceProperty, value);
+        }
     }
 
     public class RowDefinition

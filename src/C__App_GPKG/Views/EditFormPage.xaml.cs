@@ -1,7 +1,5 @@
 using EvnoNex.Models;
-using EvnoNex.Models.QuestionViewModels;
 using EvnoNex.Resources.Localization;
-using EvnoNex.Services.Human;
 using EvnoNex.ViewModels;
 
 namespace EvnoNex.Views;
@@ -100,5 +98,56 @@ public partial class EditFormPage : ContentPage
 			return value;
 
 		return null;
+	}
+
+	protected override void OnAppearing()
+	{
+		base.OnAppearing();
+		_ = ((EditFormViewModel)BindingContext).OnAppearing();
+	}
+
+	private async void EditBtnClicked(object? sender, EventArgs e)
+	{
+		if (sender is Button { BindingContext: QuestionModel question })
+			await ((EditFormViewModel)BindingContext).EditAnswer(question);
+	}
+
+	/// <summary>One photo of an image answer.</summary>
+	private DataTemplate CreateResultItemTemplate()
+	{
+		return new DataTemplate(() =>
+		{
+			var image = new Image { WidthRequest = 100, HeightRequest = 100, Margin = new Thickness(0, 10, 10, 0) };
+			image.SetBinding(Image.SourceProperty, new Binding(".", converter: FindResource("FilePathToImageSourceConverter") as IValueConverter));
+			return image;
+		});
+	}
+
+	private sealed class ImageTemplateLoader
+	{
+		internal EditFormPage? root;
+
+		internal object LoadDataTemplate() => root!.CreateQuestionTemplate().CreateContent()!;
+	}
+
+	/// <summary>A group of questions: the form's own, or one instance of a collection under its description.</summary>
+	private sealed class QuestionGroupTemplateLoader
+	{
+		internal EditFormPage? root;
+
+		internal object LoadDataTemplate()
+		{
+			var header = new Label { Style = root!.FindResource("EditQuestionFormTitle") as Style, Margin = new Thickness(0, 10, 0, 0) };
+			header.SetBinding(Label.TextProperty, new Binding(nameof(EditFormViewModel.QuestionGroupItem.CollectionDescription)));
+			header.SetBinding(VisualElement.IsVisibleProperty, new Binding(nameof(EditFormViewModel.QuestionGroupItem.IsCollection)));
+
+			var questions = new CollectionView { ItemTemplate = (DataTemplate)root.FindResource("QuestionTemplateSelector") };
+			questions.SetBinding(ItemsView.ItemsSourceProperty, new Binding(nameof(EditFormViewModel.QuestionGroupItem.Questions)));
+
+			var layout = new VerticalStackLayout();
+			layout.Add(header);
+			layout.Add(questions);
+			return layout;
+		}
 	}
 }

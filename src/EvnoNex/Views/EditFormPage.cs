@@ -25,7 +25,7 @@ namespace EvnoNex.Views
 			imageTemplate.LoadTemplate = imageTemplateLoader.LoadDataTemplate;
 			resources.Add("ImageTemplate", imageTemplate);
 
-			var questionTemplateSelector = new QuestionTemplateSelector();
+			var questionTemplateSelector = new QuestionTemplateSelector { StringTemplate = stringTemplate, ImageTemplate = imageTemplate };
 			questionTemplateSelector.StringTemplate = stringTemplate;
 			questionTemplateSelector.ImageTemplate = imageTemplate;
 			resources.Add("QuestionTemplateSelector", questionTemplateSelector);
