@@ -86,7 +86,7 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
 
     public void Dispose() => Connectivity.Current.NetworkAccess = NetworkAccess.Internet;
 
-    private static async Task<IAuthenticationStateService> SignIn(IServiceProvider services, string username = Technicien, string password = Password)
+    internal static async Task<IAuthenticationStateService> SignIn(IServiceProvider services, string username = Technicien, string password = Password)
     {
         await AppSettings.SetUsernameAsync(username);
         await AppSettings.SetPasswordAsync(password);

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Text;
 using EvnoNex.Models;
 using EvnoNex.Repositories;
@@ -17,12 +18,12 @@ using Microsoft.Maui.Hosting;
 namespace EvnoNex.Tests;
 
 /// <summary>
-/// The app as MauiProgram joins the survey (services, App.xaml's resources, Shell and its survey routes),
-/// with the survey page opened on a form template.
+/// The app as MauiProgram joins the survey and the Answers tab (services, App.xaml's resources, Shell and their
+/// routes), with the survey page opened on a form template or a tab shown; <paramref name="more"/> overrides services.
 /// </summary>
 internal sealed class SurveyApp
 {
-    public SurveyApp()
+    public SurveyApp(Action<IServiceCollection>? more = null)
     {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<Application>();
@@ -52,12 +53,18 @@ internal sealed class SurveyApp
         services.AddTransient<IFilledFormRepository, FilledFormRepository>();
         services.AddScoped<SurveyViewModel>();
         services.AddTransient<SurveyPage>();
+        services.AddTransient<FormSyncService>();
+        services.AddScoped<EntriesViewModel>().AddTransient<EntriesPage>().AddTransient<EditFormPage>();
+        services.AddScoped<EditAnswerViewModel>().AddTransient<EditAnswerPage>().AddScoped<SummaryViewModel>().AddTransient<SummaryPage>();
+        more?.Invoke(services);
         builder.Build().Services.GetRequiredService<Application>().LoadFromXaml(typeof(AppSettings).Assembly, "App.xaml");
 
         Shell = new Shell();
         Routing.RegisterRoute("SurveyPage", typeof(SurveyPage));
         Routing.RegisterRoute("Barcodescanner", typeof(BarcodeScannerPage));
         Routing.RegisterRoute("FullscreenImage", typeof(FullscreenImagePage));
+        foreach (var page in new[] { typeof(EditFormPage), typeof(EditAnswerPage), typeof(SummaryPage) })
+            Routing.RegisterRoute(page.Name, page);
     }
 
     public Shell Shell { get; }
@@ -74,6 +81,23 @@ internal sealed class SurveyApp
         await Shell.GoToAsync("SurveyPage", query);
         Page = (SurveyPage)Shell.CurrentPage!;
         await Until(() => Vm.CurrentQuestionView != null);
+    }
+
+    /// <summary>Opens the app's window on the Shell showing the page of a tab, as AppShell's tabs do.</summary>
+    public T ShowTab<T>() where T : Page
+    {
+        Shell.Items.Add(new TabBar { Items = { new Tab { Items = { new ShellContent { ContentTemplate = new DataTemplate(typeof(T)) } } } } });
+        Application.Current!.Windows.Add(new Window(Shell));
+        Shell.SendAppearing();
+        return (T)Shell.CurrentPage!;
+    }
+
+    /// <summary>Does what the {Binding} of each item view's ItemsSource does, down the items it makes.</summary>
+    public static void BindItems(Element root)
+    {
+        var done = new HashSet<ItemsView>();
+        while (root.Find<ItemsView>().FirstOrDefault(v => done.Add(v) && v.Bindings.ContainsKey("ItemsSource")) is { } view)
+            view.ItemsSource = view.BindingContext?.GetType().GetProperty(((Binding)view.Bindings["ItemsSource"]).Path)?.GetValue(view.BindingContext) as IEnumerable;
     }
 
     public T View<T>() where T : ContentView => Assert.IsType<T>(Vm.CurrentQuestionView);

@@ -74,6 +74,7 @@ public class SurveyTests
         Assert.Equal(AppResources.Finish, app.Vm.NextBtnTxt);
         var form = await app.Finish("Inventaire");
         Assert.Contains("EvnoNex_ID-P12-TYPE-Inventaire-DATE-", form.FileName);
+        Assert.NotNull(form.CreatedTime);
         Assert.Equal(new object?[] { "P12", "24", "3.5", "2024-06-01", "Mixte" }, form.Questions.Take(5).Select(q => q.Result));
         Assert.Equal(new[] { "Bois", "Faune" }, (ObservableCollection<string>)form.Questions[5].Result!);
         Assert.Equal(new[] { "C", "A", "B" }, (ObservableCollection<string>)form.Questions[6].Result!);
