@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Text;
 using EvnoNex.Models;
 using EvnoNex.Repositories;
@@ -17,8 +18,8 @@ using Microsoft.Maui.Hosting;
 namespace EvnoNex.Tests;
 
 /// <summary>
-/// The app as MauiProgram joins the survey and the home tab (services, App.xaml's resources, Shell and its survey
-/// routes), with the survey page opened on a form template; a test may add or replace services.
+/// The app as MauiProgram joins the survey, the home and the Answers tabs (services, App.xaml's resources, Shell and their
+/// routes), with the survey page opened on a form template or a tab shown; <paramref name="more"/> overrides services.
 /// </summary>
 internal sealed class SurveyApp
 {
@@ -57,6 +58,8 @@ internal sealed class SurveyApp
         services.AddTransient<FormSyncService>();
         services.AddSingleton<MainPageViewModel>();
         services.AddSingleton<MainPage>();
+        services.AddScoped<EntriesViewModel>().AddTransient<EntriesPage>().AddTransient<EditFormPage>();
+        services.AddScoped<EditAnswerViewModel>().AddTransient<EditAnswerPage>().AddScoped<SummaryViewModel>().AddTransient<SummaryPage>();
         more?.Invoke(services);
         Services = builder.Build().Services;
         _app = Services.GetRequiredService<Application>().LoadFromXaml(typeof(AppSettings).Assembly, "App.xaml");
@@ -65,6 +68,8 @@ internal sealed class SurveyApp
         Routing.RegisterRoute("SurveyPage", typeof(SurveyPage));
         Routing.RegisterRoute("Barcodescanner", typeof(BarcodeScannerPage));
         Routing.RegisterRoute("FullscreenImage", typeof(FullscreenImagePage));
+        foreach (var page in new[] { typeof(EditFormPage), typeof(EditAnswerPage), typeof(SummaryPage) })
+            Routing.RegisterRoute(page.Name, page);
     }
 
     public IServiceProvider Services { get; }
@@ -92,12 +97,23 @@ internal sealed class SurveyApp
     }
 
     /// <summary>Opens the app's window on the home tab, as AppShell does; the page loads its list once shown.</summary>
-    public MainPage Home()
+    public MainPage Home() => ShowTab<MainPage>();
+
+    /// <summary>Opens the app's window on the Shell showing the page of a tab, as AppShell's tabs do.</summary>
+    public T ShowTab<T>() where T : Page
     {
-        Shell.Items.Add(new TabBar { Items = { new Tab { Items = { new ShellContent { ContentTemplate = new DataTemplate(typeof(MainPage)) } } } } });
+        Shell.Items.Add(new TabBar { Items = { new Tab { Items = { new ShellContent { ContentTemplate = new DataTemplate(typeof(T)) } } } } });
         _app.Windows.Add(new Window(Shell));
         Shell.SendAppearing();
-        return (MainPage)Shell.CurrentPage!;
+        return (T)Shell.CurrentPage!;
+    }
+
+    /// <summary>Does what the {Binding} of each item view's ItemsSource does, down the items it makes.</summary>
+    public static void BindItems(Element root)
+    {
+        var done = new HashSet<ItemsView>();
+        while (root.Find<ItemsView>().FirstOrDefault(v => done.Add(v) && v.Bindings.ContainsKey("ItemsSource")) is { } view)
+            view.ItemsSource = view.BindingContext?.GetType().GetProperty(((Binding)view.Bindings["ItemsSource"]).Path)?.GetValue(view.BindingContext) as IEnumerable;
     }
 
     public T View<T>() where T : ContentView => Assert.IsType<T>(Vm.CurrentQuestionView);
