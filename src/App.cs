@@ -57,6 +57,9 @@ namespace EvnoNex
 
             // Start authentication monitoring
             StartAuthenticationMonitoring();
+
+            // The licence gate: an unlicensed start goes to the licence pages
+            _ = CheckLicenseAsync();
         }
 
         private static async Task WarmUpServicesAsync()
@@ -87,6 +90,29 @@ namespace EvnoNex
             catch (Exception ex)
             {
                 CrashLogger.LogException(ex, "App.StartAuthenticationMonitoring");
+            }
+        }
+
+        /// <summary>
+        /// Checks the licence and, when it does not pass, opens the licence number page (no licence), the expired page
+        /// or the offline page (a licence that could not be checked).
+        /// </summary>
+        internal static async Task CheckLicenseAsync()
+        {
+            try
+            {
+                var licenseSpringService = Current?.Handler?.MauiContext?.Services.GetRequiredService<ILicenseSpringService>();
+                if (licenseSpringService == null || await licenseSpringService.CheckLicense())
+                    return;
+
+                var route = string.IsNullOrEmpty(licenseSpringService.GetLicenseNumber()) ? "LicenseSpringPage"
+                    : licenseSpringService.IsLicenseExpired() ? "LicenseExpiredPage"
+                    : "LicenseOfflinePage";
+                await Shell.Current.GoToAsync(route);
+            }
+            catch (Exception ex)
+            {
+                CrashLogger.LogException(ex, "App.CheckLicenseAsync");
             }
         }
     }

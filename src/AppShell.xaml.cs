@@ -85,6 +85,10 @@ namespace EvnoNex
             try
             {
                 UpdateTabTitles();
+
+                // Back on a tab: the licence gate holds
+                if (CurrentPage is MainPage or EntriesPage or SettingPage)
+                    _ = App.CheckLicenseAsync();
             }
             catch (Exception ex)
             {

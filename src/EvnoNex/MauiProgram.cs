@@ -41,6 +41,8 @@ namespace EvnoNex {
             builder.Services.AddTransient<IQuestionViewService, QuestionViewService>();
             builder.Services.AddSingleton<IDeviceSettingsService, DeviceSettingsService>();
             builder.Services.AddTransient<IQuestionFactory, QuestionFactory>();
+            builder.Services.AddTransient<ICollectionQuestionService, CollectionQuestionService>();
+            builder.Services.AddTransient<FormSyncService>();
 
             // Register License Service with DI
             builder.Services.AddTransient<ILicenseService, LicenseService>();
