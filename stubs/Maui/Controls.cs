@@ -105,14 +105,7 @@ namespace Microsoft.Maui.Controls
         public View? Content
         {
             get => _content;
-            set
-            {
-                if (_content != null)
-                    RemoveLogicalChild(_content);
-                _content = value;
-                if (value != null)
-                    AddLogicalChild(value);
-            }
+            set => ReplaceLogicalChild(ref _content, value);
         }
     }
 
@@ -180,14 +173,7 @@ namespace Microsoft.Maui.Controls
         public View? Content
         {
             get => _content;
-            set
-            {
-                if (_content != null)
-                    RemoveLogicalChild(_content);
-                _content = value;
-                if (value != null)
-                    AddLogicalChild(value);
-            }
+            set => ReplaceLogicalChild(ref _content, value);
         }
     }
 
@@ -474,14 +460,7 @@ namespace Microsoft.Maui.Controls
         public View? Content
         {
             get => _content;
-            set
-            {
-                if (_content != null)
-                    RemoveLogicalChild(_content);
-                _content = value;
-                if (value != null)
-                    AddLogicalChild(value);
-            }
+            set => ReplaceLogicalChild(ref _content, value);
         }
     }
 
@@ -493,14 +472,7 @@ namespace Microsoft.Maui.Controls
         public View? Content
         {
             get => _content;
-            set
-            {
-                if (_content != null)
-                    RemoveLogicalChild(_content);
-                _content = value;
-                if (value != null)
-                    AddLogicalChild(value);
-            }
+            set => ReplaceLogicalChild(ref _content, value);
         }
     }
 

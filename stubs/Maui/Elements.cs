@@ -57,6 +57,16 @@ namespace Microsoft.Maui.Controls
             child.SetInheritedBindingContext(BindingContext);
         }
 
+        /// <summary>Sets a single-child property such as Content: the old child leaves, the new one joins.</summary>
+        protected void ReplaceLogicalChild<T>(ref T? field, T? value) where T : Element
+        {
+            if (field != null)
+                RemoveLogicalChild(field);
+            field = value;
+            if (value != null)
+                AddLogicalChild(value);
+        }
+
         protected internal void RemoveLogicalChild(Element child)
         {
             if (_logicalChildren.Remove(child))
