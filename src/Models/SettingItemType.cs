@@ -10,5 +10,6 @@ namespace EvnoNex.Models
         Licenses,
         DeviceSettings,
         License,
+        ImportForm,
     }
 }

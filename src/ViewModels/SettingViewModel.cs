@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvnoNex.Helpers;
 using EvnoNex.Models;
-using EvnoNex.Repositories.Interfaces;
 using EvnoNex.Resources.Localization;
 using EvnoNex.Services;
 using EvnoNex.Services.Interfaces;
@@ -16,6 +15,7 @@ public partial class SettingViewModel : ObservableObject
     private readonly IAuthenticationStateService? _authenticationStateService;
     private readonly IPermissionService? _permissionService;
     private readonly FormSyncService? _formSyncService;
+    private readonly IFileOperationService? _fileOperationService;
 
     [ObservableProperty]
     private bool isLoading;
@@ -35,13 +35,12 @@ public partial class SettingViewModel : ObservableObject
     public SettingViewModel() { }
 
     public SettingViewModel(IAuthenticationStateService authenticationStateService, IPermissionService permissionService,
-        IPortalApiService portalApiService, IFilledFormRepository filledFormRepository,
-        IFormTemplateRepository formTemplateRepository, IQuestionImageService questionImageService)
+        FormSyncService formSyncService, IFileOperationService fileOperationService)
     {
         _authenticationStateService = authenticationStateService;
         _permissionService = permissionService;
-        _formSyncService = new FormSyncService(filledFormRepository, portalApiService, formTemplateRepository,
-            authenticationStateService, questionImageService);
+        _formSyncService = formSyncService;
+        _fileOperationService = fileOperationService;
         authenticationStateService.AuthenticationStateChanged += (_, _) => Connected = authenticationStateService.IsConnected;
     }
 
@@ -59,6 +58,7 @@ public partial class SettingViewModel : ObservableObject
             SettingOptions.Add(new SettingItem { Type = SettingItemType.License, Title = AppResources.LicenseNumber, IconSource = "ic_baseline_check_circle_24.png" });
             SettingOptions.Add(new SettingItem { Type = SettingItemType.Licenses, Title = AppResources.OpenSourceLicenses, IconSource = "list_alt_24dp_e3e3e3_fill0_wght400_grad0_opsz24.png" });
             SettingOptions.Add(new SettingItem { Type = SettingItemType.About, Title = AppResources.About, IconSource = "icon.png" });
+            SettingOptions.Add(new SettingItem { Type = SettingItemType.ImportForm, Title = AppResources.ImportForm, IconSource = "download_24dp_e3e3e3_fill0_wght400_grad0_opsz24_big.png" });
 
             if (_permissionService != null)
                 Permissions = new ObservableCollection<string>
@@ -97,13 +97,27 @@ public partial class SettingViewModel : ObservableObject
         }
     }
 
-    public Task NavigateToSetting(SettingItem item) => Shell.Current.GoToAsync(item.Type switch
+    public Task NavigateToSetting(SettingItem item) => item.Type == SettingItemType.ImportForm ? ImportForm() : Shell.Current.GoToAsync(item.Type switch
     {
         SettingItemType.About => "AboutPage",
         SettingItemType.Licenses => "LicensesPage",
         SettingItemType.DeviceSettings => "AndroidSettingsPage",
         _ => "LicenseSpringPage",
     });
+
+    /// <summary>Adds a form template picked from the device's files, and says which one (or why not).</summary>
+    public async Task ImportForm()
+    {
+        try
+        {
+            if (await _fileOperationService!.PickAndSaveFileAsync() is { } name)
+                await ErrorPopupHelper.ShowPopup(AppResources.ImportForm, string.Format(AppResources.FormImported, name));
+        }
+        catch (Exception ex)
+        {
+            await ErrorPopupHelper.ShowPopup(AppResources.ImportForm, ex.Message);
+        }
+    }
 
     public Task NavigateToLicenses() => Shell.Current.GoToAsync("LicensesPage");
 

@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Xaml;
+using Microsoft.Maui.Storage;
 using AndroidApp = Android.App.Application;
 
 namespace EvnoNex.Tests;
@@ -30,6 +31,7 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
     public void Dispose()
     {
         Permissions.Statuses.Clear();
+        FilePicker.Default.PickedFile = null;
         AndroidApp.Context.StartedActivities.Clear();
         AndroidApp.Context.MissingActivities.Clear();
     }
@@ -46,6 +48,7 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
         var services = _portal.Services(settings, s => s
             .AddSingleton<IFormTemplateRepository>(templates)
             .AddSingleton<IFilledFormRepository>(new FilledFormRepository(Path.Combine(_folder, "filled"), new FileOperationService(templates)))
+            .AddTransient<IFileOperationService, FileOperationService>().AddTransient<FormSyncService>()
             .AddTransient<IPermissionService, PermissionService>()
             .AddSingleton<IDeviceSettingsService, DeviceSettingsService>()
             .AddTransient<ILicenseService>(_ => new LicenseService(new HttpClient(new LicenceTests.Registry(_ => throw new HttpRequestException("offline")))))
@@ -133,7 +136,7 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
         var settings = (SettingViewModel)page.BindingContext!;
 
         var opened = new List<string>();
-        foreach (var item in settings.SettingOptions.Skip(1).ToList()) // About rebuilds the list
+        foreach (var item in settings.SettingOptions.Skip(1).Where(i => i.Type != SettingItemType.ImportForm).ToList()) // About rebuilds the list
         {
             Select(page, item);
             opened.Add(Shell.Current.CurrentPage!.GetType().Name);
@@ -147,6 +150,27 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
         Assert.Equal(AppDetails, AndroidApp.Context.StartedActivities.Single().Action);
         Find<Button>((Element)about.LicensesTemplate!.CreateContent()!).Single().SendClicked();
         Assert.IsType<LicensesPage>(Shell.Current.CurrentPage);
+    }
+
+    [Fact]
+    public async Task A_form_template_picked_on_the_device_is_imported_and_an_invalid_one_refused()
+    {
+        var (services, page) = Start();
+        using var _ = services;
+        var import = ((SettingViewModel)page.BindingContext!).SettingOptions.Single(i => i.Type == SettingItemType.ImportForm);
+        var file = Path.Combine(_folder, "placette.json");
+        File.WriteAllText(file, """{"title":"Placette importée","questions":[{"name":"essence","type":"text"}]}""");
+        FilePicker.Default.PickedFile = new FileResult(file);
+
+        Select(page, import);
+        await Until(() => page.LastAlert != null);
+        Assert.Equal((AppResources.ImportForm, string.Format(AppResources.FormImported, "Placette importée")), page.LastAlert);
+        Assert.Single(services.GetRequiredService<IFormTemplateRepository>().GetFormTemplate("Placette importée")!.Questions);
+
+        File.WriteAllText(file, "[]");
+        Select(page, import);
+        await Until(() => page.LastAlert?.Message != string.Format(AppResources.FormImported, "Placette importée"));
+        Assert.Equal("The selected JSON file is invalid and cannot be saved.", page.LastAlert?.Message);
     }
 
     [Fact]
