@@ -48,7 +48,14 @@ public sealed class PortalFixture : IDisposable
     public ServiceProvider Services(ApiSettings? settings = null, Action<IServiceCollection>? more = null)
     {
         var services = new ServiceCollection();
-        services.AddSingleton(settings ?? new ApiSettings { BaseUrl = Url });
+        AddPortalServices(services, settings ?? new ApiSettings { BaseUrl = Url });
+        more?.Invoke(services);
+        return services.BuildServiceProvider();
+    }
+
+    public static void AddPortalServices(IServiceCollection services, ApiSettings settings)
+    {
+        services.AddSingleton(settings);
         services.AddSingleton(new LicenseSpringSettings());
         services.AddSingleton<ILicenseSpringService, LicenseSpringService>();
         services.AddSingleton<IEnvironmentApiService, EnvironmentApiService>();
@@ -58,8 +65,6 @@ public sealed class PortalFixture : IDisposable
         services.AddHttpClient<IPortalApiService, PortalApiService>((provider, client) =>
             client.BaseAddress = new Uri(provider.GetRequiredService<ApiSettings>().BaseUrl))
             .AddHttpMessageHandler<AuthenticationDelegatingHandler>();
-        more?.Invoke(services);
-        return services.BuildServiceProvider();
     }
 
     public void Dispose()

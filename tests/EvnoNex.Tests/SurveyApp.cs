@@ -43,14 +43,7 @@ internal sealed class SurveyApp
         services.AddTransient<IQuestionFactory, QuestionFactory>();
         services.AddTransient<ICollectionQuestionService, CollectionQuestionService>();
         services.AddSingleton<IIpsService>(new IpsService(DirectoryConst.IpsDatabasePath, DirectoryConst.IPS_DATABASE_ASSET_NAME));
-        services.AddSingleton(new ApiSettings());
-        services.AddSingleton(new LicenseSpringSettings());
-        services.AddSingleton<ILicenseSpringService, LicenseSpringService>();
-        services.AddSingleton<IEnvironmentApiService, EnvironmentApiService>();
-        services.AddSingleton<IAuthenticationStateService, AuthenticationStateService>();
-        services.AddSingleton<IQuestionImageService, QuestionImageService>();
-        services.AddTransient<AuthenticationDelegatingHandler>();
-        services.AddHttpClient<IPortalApiService, PortalApiService>().AddHttpMessageHandler<AuthenticationDelegatingHandler>();
+        PortalFixture.AddPortalServices(services, new ApiSettings());
         services.AddTransient<IFormTemplateRepository, FormTemplateRepository>();
         services.AddTransient<IFilledFormRepository, FilledFormRepository>();
         services.AddScoped<SurveyViewModel>();
