@@ -1,5 +1,5 @@
-// Stand-in for the Android types used by DeviceSettingsService and Platforms/Android (Mono.Android):
-// nothing is shown; Application.Context records the intents it was asked to start.
+// Stand-in for the Android types used by DeviceSettingsService, Platforms/Android and ControlCustomizationHelper
+// (Mono.Android, AndroidX): nothing is shown; Application.Context records the intents it was asked to start.
 namespace Android.Content
 {
     [Flags]
@@ -113,6 +113,33 @@ namespace Android.Provider
     {
         public const string ActionWifiSettings = "android.settings.WIFI_SETTINGS";
         public const string ActionApplicationDetailsSettings = "android.settings.APPLICATION_DETAILS_SETTINGS";
+    }
+}
+
+namespace Android.Graphics
+{
+    /// <summary>An ARGB colour; transparent is all zero.</summary>
+    public readonly struct Color
+    {
+        public static Color Transparent => default;
+    }
+}
+
+namespace Android.Content.Res
+{
+    /// <summary>The colours a view takes in its states; nothing is drawn.</summary>
+    public class ColorStateList
+    {
+        public static ColorStateList ValueOf(Android.Graphics.Color color) => new();
+    }
+}
+
+namespace AndroidX.AppCompat.Widget
+{
+    /// <summary>The native text field behind an Entry; nothing is drawn.</summary>
+    public class AppCompatEditText
+    {
+        public Android.Content.Res.ColorStateList? BackgroundTintList { get; set; }
     }
 }
 

@@ -208,7 +208,7 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
             foreach (string item in Find<CollectionView>(page).Single().ItemsSource!)
                 Tap(page, item);
 
-        Assert.Equal(new[] { Wifi, AppDetails, Wifi, AppDetails }, AndroidApp.Context.StartedActivities.Select(i => i.Action));
+        Assert.Equal(new[] { Wifi, AppDetails, Android.Content.Intent.ActionGetContent, Wifi, AppDetails }, AndroidApp.Context.StartedActivities.Select(i => i.Action));
         AndroidApp.Context.MissingActivities.Add(Wifi);
         Tap(android, "WifiSetting");
         Assert.Equal("Error", android.LastAlert?.Title);
