@@ -151,6 +151,9 @@ public partial class MainPageViewModel : ObservableObject
 
     public async Task StartForm(FormItem formItem)
     {
+        if (formItem.IsEmpty)
+            return;
+
         if (AppSettings.SavedBackup && AppSettings.BackedFormName != formItem.Name)
             _fileOperationService.DeleteBackupForm();
 

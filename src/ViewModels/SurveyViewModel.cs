@@ -329,7 +329,7 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
         try
         {
             var form = SurveyForm;
-            var id = string.Join("_", form.Questions.Where(q => q.Identifier && q.Result != null).Select(q => q.Result));
+            var id = FileNamePart(string.Join("_", form.Questions.Where(q => q.Identifier && q.Result != null).Select(q => q.Result)));
             if (id.Length == 0)
                 id = Guid.NewGuid().ToString("N")[..8];
 
@@ -343,9 +343,9 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
 
             var date = DateTime.UtcNow.ToString("yyyy-MM-dd_HH:mm:ss", CultureInfo.InvariantCulture);
             Directory.CreateDirectory(DirectoryConst.FilledDirectory);
-            await File.WriteAllTextAsync(Path.Combine(DirectoryConst.FilledDirectory, $"EvnoNex_ID-{id}-TYPE-{form.Title}-DATE-{date}-UP-0.json"), Serialize(form));
+            await File.WriteAllTextAsync(Path.Combine(DirectoryConst.FilledDirectory, $"EvnoNex_ID-{id}-TYPE-{FileNamePart(form.Title)}-DATE-{date}-UP-0.json"), Serialize(form));
             _fileOperationService.DeleteBackupForm();
-            await Shell.Current.GoToAsync("..");
+            await Shell.Current.GoToAsync("../SummaryPage", new Dictionary<string, object> { ["Form"] = form });
         }
         catch (Exception ex)
         {
@@ -357,6 +357,9 @@ public partial class SurveyViewModel : ObservableObject, IQueryAttributable
             Finalizing = _surveyStateService.IsFinalizing = false;
         }
     }
+
+    /// <summary>The text without the characters file names refuse, as FormTemplateRepository names templates.</summary>
+    private static string FileNamePart(string text) => string.Join("_", text.Split(Path.GetInvalidFileNameChars()));
 
     /// <summary>The shape FilledFormRepository, FileOperationService and Form.LoadSavedFormAsync read.</summary>
     internal static string Serialize(Form form) => JsonSerializer.Serialize(new { form }, QuestionModel.JsonOptions);

@@ -160,18 +160,4 @@ public class AnswersTests : IClassFixture<PortalFixture>, IDisposable
         SurveyApp.BindItems(page);
         Assert.False((await Open(app, page, entries.FilledForms.Single())).CanEditForm);
     }
-
-    [Fact]
-    public async Task The_summary_lists_the_answered_questions_of_a_form()
-    {
-        var app = new SurveyApp();
-        var form = await Form.LoadSavedFormAsync(Write("P2", "Inventaire", "2024-05-02_08:00:00"));
-
-        await app.Shell.GoToAsync("SummaryPage", new Dictionary<string, object> { ["Form"] = form });
-
-        var page = Assert.IsType<SummaryPage>(app.Shell.CurrentPage);
-        SurveyApp.BindItems(page);
-        Assert.Equal(new[] { "placette", "pente", "essence", "essence", "fin" },
-            page.Find<Border>().Select(b => ((QuestionModel)b.BindingContext!).Name));
-    }
 }

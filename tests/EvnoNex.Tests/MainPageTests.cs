@@ -101,6 +101,7 @@ public class MainPageTests : IClassFixture<PortalFixture>, IDisposable
     [Fact]
     public async Task Continuing_resumes_the_backup_at_its_question_and_starting_another_form_drops_the_backup()
     {
+        await _templates.ImportForms(new List<Form> { new() { Title = "Vide" } }); // a template with no questions, as a sync can bring
         var (app, page, vm) = await Home(Both);
         Toggle(page);
         CardButton(vm, "Placettes", "Start").SendClicked();
@@ -110,7 +111,11 @@ public class MainPageTests : IClassFixture<PortalFixture>, IDisposable
         app.View<IntegerQuestion>().FindByName<Entry>("TextEntryInteger").Text = "7";
         var left = app.Vm.CurrentQuestionView;
         await GoHome(app, vm);
-        Assert.Equal(new[] { false, true }, vm.FormItems.Select(f => f.HasBackup));
+        Assert.Equal(new[] { false, true, false }, vm.FormItems.Select(f => f.HasBackup));
+        Toggle(page);
+        CardButton(vm, "Vide", "Start").SendClicked(); // the carousel does not disable it: starting it is refused
+        Assert.IsType<MainPage>(app.Shell.CurrentPage);
+        Assert.True(AppSettings.SavedBackup);
 
         CardButton(vm, "Placettes", "Continue").SendClicked();
 

@@ -221,6 +221,8 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         for (int i = 0; i < 100 && !image.QuestionImageExists(101); i++)
             await Task.Delay(100);
         Assert.True(image.QuestionImageExists(101));
+        await Task.Delay(500); // the downloads run together: the inactive form's would have come by now
+        Assert.False(image.QuestionImageExists(102));
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using CommunityToolkit.Maui.Media;
 using EvnoNex.Models;
 using EvnoNex.Resources.Constant;
 using EvnoNex.Resources.Localization;
+using EvnoNex.Views;
 using EvnoNex.Views.Fragments;
 using EvnoNex.Views.Questions;
 
@@ -39,7 +40,7 @@ public class SurveyTests
         var app = new SurveyApp();
         await app.Start(Inventaire);
 
-        app.View<TextQuestion>().FindByName<Editor>("TextEditor").Text = "P12";
+        app.View<TextQuestion>().FindByName<Editor>("TextEditor").Text = "P/12";
         app.Next();
         app.View<IntegerQuestion>().FindByName<Entry>("TextEntryInteger").Text = "24";
         app.Next();
@@ -63,6 +64,7 @@ public class SurveyTests
         var counts = app.View<EnumerationQuestion>().Find<CollectionView>().Single();
         counts.ItemsSource = app.Vm.CurrentQuestion!.Choices;
         counts.Find<Entry>().First().Text = "3";
+        counts.Find<Entry>().First().Text = "10000"; // out of range: refused
         var plus = counts.Find<Button>().Where(b => b.Text == "+").Last();
         plus.SendClicked();
         plus.SendClicked();
@@ -73,14 +75,14 @@ public class SurveyTests
         app.View<InvalidQuestion>();
         Assert.Equal(AppResources.Finish, app.Vm.NextBtnTxt);
         var form = await app.Finish("Inventaire");
-        Assert.Contains("EvnoNex_ID-P12-TYPE-Inventaire-DATE-", form.FileName);
+        Assert.Contains("EvnoNex_ID-P_12-TYPE-Inventaire-DATE-", form.FileName);
         Assert.NotNull(form.CreatedTime);
-        Assert.Equal(new object?[] { "P12", "24", "3.5", "2024-06-01", "Mixte" }, form.Questions.Take(5).Select(q => q.Result));
+        Assert.Equal(new object?[] { "P/12", "24", "3.5", "2024-06-01", "Mixte" }, form.Questions.Take(5).Select(q => q.Result));
         Assert.Equal(new[] { "Bois", "Faune" }, (ObservableCollection<string>)form.Questions[5].Result!);
         Assert.Equal(new[] { "C", "A", "B" }, (ObservableCollection<string>)form.Questions[6].Result!);
         Assert.Equal(new[] { 3, 2 }, (ObservableCollection<int>)form.Questions[7].Result!);
         Assert.Equal(7, form.Questions[8].Result);
-        Assert.Null(app.Shell.CurrentPage);
+        Assert.IsType<SummaryPage>(app.Shell.CurrentPage);
         Assert.False(AppSettings.SavedBackup);
         Assert.False(File.Exists(Path.Combine(DirectoryConst.AppDataDirectory, "FormBackup.json")));
     }
@@ -116,7 +118,7 @@ public class SurveyTests
     }
 
     [Fact]
-    public async Task A_collection_is_entered_repeated_and_skipped()
+    public async Task A_collection_is_entered_repeated_and_skipped_and_the_finished_form_summarised()
     {
         var app = new SurveyApp();
         await app.Start(Arbres);
@@ -146,6 +148,10 @@ public class SurveyTests
         Assert.Equal(new object?[] { "ERS", "BOJ" }, trees.Select(q => q.Result));
         Assert.Equal(new[] { 0, 1 }, trees.Select(q => q.GetExtensionValue<int>("_collectionInstance")));
         Assert.Equal("collection_introduction", form.Questions.Single(q => q.Name == "gaules").Type);
+
+        var summary = Assert.IsType<SummaryPage>(app.Shell.CurrentPage);
+        SurveyApp.BindItems(summary);
+        Assert.Equal(new[] { "placette", "essence", "essence", "fin" }, summary.Find<Border>().Select(b => ((QuestionModel)b.BindingContext!).Name));
     }
 
     [Fact]

@@ -96,7 +96,7 @@ namespace EvnoNex.Services
                     importedCount = await _formTemplateRepository.ImportForms(forms);
 
                     // Start background download of question images for images with remote URLs
-                    _questionImageService?.StartBackgroundDownloadForForms(user, forms);
+                    _questionImageService?.StartBackgroundDownloadForForms(user, forms.Where(form => form.IsActive));
                 }
 
                 return (importedCount, deletedCount);

@@ -56,6 +56,7 @@ public partial class EnumerationQuestion : ContentView
                 if (value < 0 || value > 9999)
                 {
                     ((Entry)sender).Text = textEvent.OldTextValue;
+                    return;
                 }
             }
         }
