@@ -104,7 +104,17 @@ namespace EvnoNex.Repositories
                 {
                     string fileName = Path.GetFileName(file);
                     if (!regex.Match(fileName).Success) continue;
-                    Form form = await Form.LoadSavedFormAsync(file);
+                    Form form;
+                    try
+                    {
+                        form = await Form.LoadSavedFormAsync(file);
+                    }
+                    catch (Exception ex)
+                    {
+                        // One unreadable form is skipped; the others are still returned.
+                        Console.WriteLine($"Error retrieving filled form {fileName}: {ex.Message}");
+                        continue;
+                    }
                     // Add the loaded form to the list.
                     lock (forms)
                     {

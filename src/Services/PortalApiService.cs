@@ -250,7 +250,8 @@ class PortalApiService : IPortalApiService
             {
                 // Use async processing for each form
                 var form = await ProcessFormJsonElementAsync(formElement);
-                forms.Add(form);
+                if (form != null)
+                    forms.Add(form);
             }
 
             return forms;
@@ -581,7 +582,7 @@ class PortalApiService : IPortalApiService
 
             User? user = await GetUserByUsernameAndPasswordAsync(username,password);
 
-            if (user == null || string.IsNullOrWhiteSpace(user.Token))
+            if (user == null || string.IsNullOrWhiteSpace(user.Token) || user.Token.StartsWith("Error"))
                 return false;
 
             await AppSettings.SetTokenAsync(user.Token);

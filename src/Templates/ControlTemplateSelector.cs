@@ -216,7 +216,7 @@ namespace EvnoNex.Templates
 				{
 					// Collection-specific templates
 					if (qg.CollectionState?.ViewType == "Row" ||
-						 AppConfig.GetValue<string>("FormSettings:CollectionSettings:DefaultCollectionLayout") == "Row")
+						 (qg.CollectionState?.ViewType != "Table" && AppConfig.GetValue<string>("FormSettings:CollectionSettings:DefaultCollectionLayout") == "Row"))
 					{
 						return RowCollectionTemplate;
 					}

@@ -43,11 +43,13 @@ public class DeviceQuestionTests : IDisposable
         view.FindByName<CheckBox>("AverageModeCheckBox").IsChecked = true;
         view.FindByName<Entry>("PointCountEntry").Text = "2";
         view.FindByName<Button>("StartButton").SendClicked();
+        Geolocation.Default.Location = new Location(46.81236, -71.2, 52); // the second point
         app.Next(); // refused while the points are collected
         Assert.Same(view, app.Vm.CurrentQuestionView);
         await SurveyApp.Until(() => app.Vm.CanNavigate && app.Vm.CurrentQuestion!.Result is Coordinates { PointCount: 2 });
         Assert.Equal(string.Format(AppResources.LocationPointsCollected, 2), view.FindByName<Label>("CountdownLabel").Text);
-        Assert.Equal(46.81234, ((Coordinates)app.Vm.CurrentQuestion!.Result!).Latitude);
+        Assert.Equal(46.81235, ((Coordinates)app.Vm.CurrentQuestion!.Result!).Latitude, 9);
+        Assert.Equal("46.81235 °", view.FindByName<Entry>("LatitudeEntry").Text);
 
         app.Next();
         app.View<TextQuestion>();
@@ -67,8 +69,11 @@ public class DeviceQuestionTests : IDisposable
 
         view.FindByName<Button>("CameraBtn").SendClicked();
         await SurveyApp.Until(() => paths.Count == 1);
+        File.WriteAllText(Path.Combine(TestEnvironment.Root, "scan.heic"), "not decodable here");
+        MediaPicker.Default.Photo = new FileResult(Path.Combine(TestEnvironment.Root, "scan.heic"));
         view.FindByName<Button>("FileBtn").SendClicked();
         await SurveyApp.Until(() => paths.Count == 2);
+        Assert.All(paths, path => Assert.True(File.Exists(path))); // the undecodable one kept as it came
 
         var images = view.FindByName<CollectionView>("ImageCollection");
         images.ItemsSource = paths; // what its ItemsSource binding gives
@@ -144,13 +149,16 @@ public class DeviceQuestionTests : IDisposable
         view.FindByName<Button>("AddStemButton").SendClicked();
         Assert.Equal(string.Format(AppResources.StemNumber, 2), view.FindByName<Label>("StemLabel").Text);
         await DefectsListed(10);
+        fields.Find<Picker>().Single().SelectedItem = "Carie du tronc";
+        await DefectsListed(5); // no species yet: the defects of class M of every species
         Pick<EssencePickerFragment>(AppResources.StemSpecies, "BOJ");
-        await DefectsListed(4);
+        await DefectsListed(2);
         Pick<DhpPickerFragment>(AppResources.StemDhp, "40");
 
         var stems = (List<CommercialStemEntry>)(await app.Finish("Tiges")).Questions[0].Result!;
         Assert.Equal(new[] { ("ERS", 24), ("BOJ", 40) }, stems.Select(s => (s.Species!, s.Diameter!.Value)));
         Assert.Equal(("Carie du tronc", "M", 30, 10), (stems[0].Defaut, stems[0].Mscr, stems[0].Sciage, stems[0].Deroulage));
+        Assert.Equal(("Carie du tronc", "M"), (stems[1].Defaut, stems[1].Mscr));
     }
 
     [Fact]

@@ -39,4 +39,14 @@ public class FormNavigationServiceTests
         Assert.Equal(1, navigation.CurrentQuestionIndex);
         Assert.True(navigation.CanNavigateNext());
     }
+
+    [Fact]
+    public void The_survey_state_reports_whether_the_question_is_required()
+    {
+        var state = new SurveyStateService();
+        state.UpdateCurrentQuestionRequiredState(new QuestionModel { Required = true });
+        Assert.True(state.IsCurrentQuestionRequired);
+        state.UpdateCurrentQuestionRequiredState(new QuestionModel());
+        Assert.False(state.IsCurrentQuestionRequired);
+    }
 }

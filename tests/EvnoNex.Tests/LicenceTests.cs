@@ -20,6 +20,14 @@ public class LicenceTests
         </package>
         """;
 
+    const string ApacheNuspec = """
+        <?xml version="1.0" encoding="utf-8"?>
+        <package xmlns="http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd">
+          <metadata><id>MetadataExtractor</id><authors>Drew Noakes</authors><license type="expression">Apache-2.0</license>
+            <repository type="git" url="https://example.org/metadata-extractor.git" commit="5e1f0c2" /></metadata>
+        </package>
+        """;
+
     internal sealed class Registry(Func<Uri, HttpResponseMessage> answer) : HttpMessageHandler
     {
         public List<Uri> Asked { get; } = new();
@@ -44,7 +52,9 @@ public class LicenceTests
     {
         var registry = new Registry(uri => uri.AbsolutePath.EndsWith("/communitytoolkit.mvvm.nuspec")
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Nuspec) }
-            : new HttpResponseMessage(HttpStatusCode.NotFound));
+            : uri.AbsolutePath.EndsWith("/metadataextractor.nuspec")
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(ApacheNuspec) }
+                : new HttpResponseMessage(HttpStatusCode.NotFound));
         var service = new LicenseService(new HttpClient(registry));
         File.Delete(CacheFile);
 
@@ -52,6 +62,7 @@ public class LicenceTests
 
         Assert.Equal(("Toolkit Authors", "MIT License", "(c) Toolkit"), (mvvm!.Author, mvvm.LicenseType, mvvm.Copyright));
         Assert.Contains(registry.Asked, u => u.AbsolutePath == "/v3-flatcontainer/communitytoolkit.mvvm/8.4.0/communitytoolkit.mvvm.nuspec");
+        Assert.Equal("Apache License 2.0", (await service.GetLicenseByNameAsync("MetadataExtractor"))!.LicenseType); // "commit" is no MIT
         Assert.Contains(await SavedCache(), l => l.Author == "Toolkit Authors");
 
         var offline = new Registry(_ => throw new HttpRequestException("offline"));

@@ -185,7 +185,8 @@ public class LocalDataTests : IDisposable
         Assert.Contains("Maladie corticale du hêtre", await ips.GetDefautsAsync());
         Assert.Equal(new[] { "Blessure mineure", "Branche morte" }, (await ips.GetDefautsAsync("ERS", "C")).Order());
         Assert.Equal(new[] { "Blessure mineure", "Carie du tronc", "Cime morte", "Chancre nectrien" }.Order(), (await ips.GetDefautsAsync("BOJ")).Order());
-        Assert.Equal((await ips.GetDefautsAsync()).Count, (await ips.GetDefautsAsync(null, "M")).Count);
+        Assert.Equal(new[] { "Carie du tronc", "Chancre eutypelléen", "Cime morte", "Maladie corticale du hêtre", "Polypore amadouvier" }.Order(),
+            (await ips.GetDefautsAsync(null, "M")).Order());
         Assert.True(File.Exists(Path.Combine(_folder, "ips.db")));
 
         Assert.Equal("M", await ips.GetMscrForDefautAsync("Carie du tronc"));

@@ -126,6 +126,9 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         await SignIn(services, "ancien@foretboreale.qc.ca", "Sapin2019!");
         Assert.False(auth.IsConnected);
         Assert.Null(auth.CurrentUser);
+        await AppSettings.SetTokenAsync(string.Empty);
+        Assert.False(await api.IsConnected());
+        Assert.Equal(string.Empty, await AppSettings.GetTokenAsync());
     }
 
     [Fact]
@@ -156,6 +159,10 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         var arbres = forms[1].Questions.Single(q => q.Name == "arbres");
         Assert.Equal(new[] { "essence", "dhp" }, arbres.GetNestedQuestions().Select(q => q.Name));
         Assert.Equal(4, arbres.GetNestedQuestions()[0].Choices!.Count);
+
+        using var oneBroken = _portal.Services(more: s => s.AddHttpClient<IPortalApiService, PortalApiService>().ConfigurePrimaryHttpMessageHandler(() =>
+            new LicenceTests.Registry(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""[ { "id": 5 }, { "id": "a", "title": "A" } ]""") })));
+        Assert.Equal(new[] { "a" }, (await oneBroken.GetRequiredService<IPortalApiService>().ImportForms(new User()))!.Select(f => f.Id));
     }
 
     [Fact]
@@ -207,6 +214,7 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         var auth = await SignIn(services);
         await _templates.ImportForms(new List<Form> { new() { Id = "releve-chemin", Title = "Relevé de chemin forestier (ancien)" } });
         var filled = Directory.CreateDirectory(Path.Combine(_folder, "filled")).FullName;
+        File.WriteAllText(Path.Combine(filled, "EvnoNex_ID-P-1-TYPE-Placette-DATE-2024-05-01_09:00:00-UP-0.json"), "{ \"form\": "); // cut short; listed before P-7 where the folder lists it first
         File.WriteAllText(Path.Combine(filled, "EvnoNex_ID-P-7-TYPE-Placette-DATE-2024-06-01_14:30:00-UP-0.json"),
             """{ "form": { "title": "Inventaire de placette-échantillon", "questions": [ { "name": "no_placette", "type": "text", "result": "P-7" } ] } }""");
 
@@ -215,7 +223,8 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         Assert.Equal((2, 1, 1, ""), (result.ImportedCount, result.ExportedCount, result.DeletedFormsCount, result.ErrorMessage));
         Assert.Equal("2 form(s) imported and 1 exported  1 form template(s) deleted", result.Message);
         Assert.Equal(new[] { "Inventaire de placette-échantillon", "Martelage en érablière" }, _templates.GetFormTemplates().Select(f => f.Title));
-        Assert.EndsWith("-UP-1.json", Assert.Single(Directory.GetFiles(filled)));
+        Assert.Equal(new[] { "EvnoNex_ID-P-1-TYPE-Placette-DATE-2024-05-01_09:00:00-UP-0.json", "EvnoNex_ID-P-7-TYPE-Placette-DATE-2024-06-01_14:30:00-UP-1.json" },
+            Directory.GetFiles(filled).Select(Path.GetFileName).Order());
         Assert.Equal("P-7", (string?)LastHeldForm()["questions"]![0]!["result"]);
         var image = services.GetRequiredService<IQuestionImageService>();
         for (int i = 0; i < 100 && !image.QuestionImageExists(101); i++)

@@ -549,7 +549,7 @@ namespace EvnoNex.Services
 
             var combinedText = (licenseUrl + " " + content).ToLowerInvariant();
 
-            if (combinedText.Contains("mit")) return "MIT License";
+            if (System.Text.RegularExpressions.Regex.IsMatch(combinedText, @"\bmit\b")) return "MIT License";
             if (combinedText.Contains("apache") && combinedText.Contains("2.0")) return "Apache License 2.0";
             if (combinedText.Contains("bsd")) return "BSD License";
             if (combinedText.Contains("lgpl")) return "LGPL License";

@@ -11,7 +11,7 @@ public class PermissionService : IPermissionService
         var permissionCheckTasks = GetPermissionCheckTasks();
 
         // Step 1: Await everything at once
-        var statuses = await Task.WhenAll(permissionCheckTasks).ConfigureAwait(false);
+        var statuses = await Task.WhenAll(permissionCheckTasks);
         PermissionStatus statusLocationWhenInUse = statuses[0];
         PermissionStatus statusCamera = statuses[1];
         PermissionStatus[] filePermissionStatuses = statuses.Skip(2).ToArray();
@@ -166,7 +166,7 @@ public class PermissionService : IPermissionService
             Permissions.CheckStatusAsync<Permissions.StorageRead>()
         };
 
-        var statuses = await Task.WhenAll(permissionTasks).ConfigureAwait(false);
+        var statuses = await Task.WhenAll(permissionTasks);
         PermissionStatus statusStorageWrite = statuses[0];
         PermissionStatus statusStorageRead = statuses[1];
 

@@ -251,7 +251,7 @@ namespace EvnoNex.Services
                 parent = parent.Parent;
             }
             return collectionView != null
-                ? collectionView.GetVisualTreeDescendants().OfType<Entry>().ToList().IndexOf(entry)
+                ? (collectionView.ItemsSource as System.Collections.IList)?.IndexOf(entry.BindingContext) ?? -1
                 : -1;
         }
     }

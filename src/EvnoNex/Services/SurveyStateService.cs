@@ -34,7 +34,7 @@ namespace EvnoNex.Services
 
         public void UpdateCurrentQuestionRequiredState(QuestionModel? question)
         {
-            IsCurrentQuestionRequired = question?.Required != true;
+            IsCurrentQuestionRequired = question?.Required == true;
         }
     }
 }

@@ -34,9 +34,11 @@ public partial class EnumerationQuestion : ContentView
         if (collectionView != null)
         {
             var entries = collectionView.GetVisualTreeDescendants().OfType<Entry>().ToList();
-            for (int i = 0; i < entries.Count && i < results.Count; i++)
+            foreach (var entry in entries)
             {
-                entries[i].Text = results[i].ToString();
+                int i = (collectionView.ItemsSource as System.Collections.IList)?.IndexOf(entry.BindingContext) ?? -1;
+                if (i >= 0 && i < results.Count)
+                    entry.Text = results[i].ToString();
             }
         }
     }

@@ -160,10 +160,11 @@ namespace EvnoNex.Services
                 }
 
                 // Move file using async copy and delete to avoid blocking
-                await using var sourceStream = File.OpenRead(cachePath);
-                await using var destinationStream = File.Create(appDataPath);
-                
-                await sourceStream.CopyToAsync(destinationStream).ConfigureAwait(false);
+                await using (var sourceStream = File.OpenRead(cachePath))
+                await using (var destinationStream = File.Create(appDataPath))
+                {
+                    await sourceStream.CopyToAsync(destinationStream).ConfigureAwait(false);
+                }
                 
                 // Delete original from cache after successful copy
                 File.Delete(cachePath);
@@ -297,7 +298,7 @@ namespace EvnoNex.Services
                 
                 memoryStream.Position = 0;
                 using var originalBitmap = SKBitmap.Decode(memoryStream);
-                if (originalBitmap == null) return;
+                if (originalBitmap == null) throw new InvalidDataException("The image format cannot be decoded.");
 
                 using var correctedBitmap = ApplyOrientation(originalBitmap, orientation);
                 var (newWidth, newHeight) = CalculateNewDimensions(correctedBitmap.Width, correctedBitmap.Height, maxWidth, maxHeight);

@@ -94,13 +94,15 @@ internal sealed class IpsService : IIpsService
         connection.Open();
 
         var hasEssenceFilter = !string.IsNullOrWhiteSpace(essence);
-        var hasMscrFilter = hasEssenceFilter && !string.IsNullOrWhiteSpace(mscr);
+        var hasMscrFilter = !string.IsNullOrWhiteSpace(mscr);
         
         var sql = hasEssenceFilter && hasMscrFilter
             ? "SELECT DISTINCT ID_DEFAUT FROM DEFAUT WHERE ESSENCE = @essence AND TI_CLASSE = @mscr"
             : hasEssenceFilter
                 ? "SELECT DISTINCT ID_DEFAUT FROM DEFAUT WHERE ESSENCE = @essence"
-                : "SELECT DISTINCT ID_DEFAUT FROM DEFAUT";
+                : hasMscrFilter
+                    ? "SELECT DISTINCT ID_DEFAUT FROM DEFAUT WHERE TI_CLASSE = @mscr"
+                    : "SELECT DISTINCT ID_DEFAUT FROM DEFAUT";
 
         using var command = connection.CreateCommand();
         command.CommandText = sql;

@@ -10,6 +10,8 @@ namespace EvnoNex.Views
 {
     public partial class GridFormView : ContentView
     {
+        private MainPageViewModel? _viewModel;
+
         public GridFormView()
         {
             try
@@ -75,7 +77,7 @@ namespace EvnoNex.Views
                 base.OnBindingContextChanged();
 
                 // Unsubscribe first to avoid duplicate handlers
-                if (BindingContext is MainPageViewModel viewModel)
+                if (_viewModel is MainPageViewModel viewModel)
                 {
                     viewModel.PropertyChanged -= OnViewModelPropertyChanged;
                 }
@@ -85,6 +87,7 @@ namespace EvnoNex.Views
                 {
                     newViewModel.PropertyChanged += OnViewModelPropertyChanged;
                 }
+                _viewModel = BindingContext as MainPageViewModel;
             }
             catch (Exception ex)
             {

@@ -73,8 +73,8 @@ public partial class LocationQuestion : ContentView
         else if (result is List<Coordinates> coordinateList && coordinateList.Count > 0)
         {
             // Set checkbox to checked since we have multiple points
-            var firstPoint = coordinateList[0];
-            DisplayCoordinates(firstPoint);
+            DisplayCoordinates(new Coordinates { Latitude = coordinateList.Average(c => c.Latitude),
+                Longitude = coordinateList.Average(c => c.Longitude), Altitude = coordinateList.Average(c => c.Altitude) });
             
             // Update UI to reflect average mode is active
             AverageModeCheckBox.IsChecked = true;
