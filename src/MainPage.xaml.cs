@@ -123,7 +123,7 @@ namespace EvnoNex
             {
                 if (BindingContext is MainPageViewModel viewModel)
                 {
-                    viewModel.SetAreaIntersect();
+                    viewModel.UpdateOrientationFromDisplay();
                     UpdateLayoutForOrientation();
                 }
             }

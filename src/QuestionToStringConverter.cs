@@ -93,8 +93,8 @@ namespace EvnoNex.Resources.Converters
                         : AppResources.NoResult,
 
                 var t when t == QuestionType.Rank.ToStringValue() =>
-                    question.Result is ObservableCollection<string> indices && indices.Any()
-                        ? string.Join("\n", indices)
+                    question.Result is ObservableCollection<string> rankedChoices && rankedChoices.Any()
+                        ? string.Join("\n", rankedChoices)
                         : AppResources.NoResult,
 
                 var t when t == QuestionType.Enumeration.ToStringValue() => 

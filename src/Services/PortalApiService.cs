@@ -20,7 +20,7 @@ class PortalApiService : IPortalApiService
     /// Client that will be used to make HTTP requests.
     /// </summary>
     private readonly HttpClient _httpClient;
-    private readonly ILicenseSpringService _licenseService;
+    private readonly ILicenseSpringService _licenseSpringService;
     private readonly ApiSettings _apiSettings;
     private readonly JsonSerializerOptions _jsonOptions;
     private const int MAX_RETRY_ATTEMPTS = 3;
@@ -30,12 +30,12 @@ class PortalApiService : IPortalApiService
     /// Instanciates a new PortalApiService.
     /// </summary>
     /// <param name="httpClient">HttpClient that will be used for making requests.</param>
-    /// <param name="licenseService">Service used to check for active license.</param>
+    /// <param name="licenseSpringService">Service used to check for active license.</param>
     /// <param name="apiSettings">API configuration settings.</param>
-    public PortalApiService(HttpClient httpClient, ILicenseSpringService licenseService, ApiSettings apiSettings)
+    public PortalApiService(HttpClient httpClient, ILicenseSpringService licenseSpringService, ApiSettings apiSettings)
     {
         _httpClient = httpClient;
-        _licenseService = licenseService;
+        _licenseSpringService = licenseSpringService;
         _apiSettings = apiSettings;
         _jsonOptions = new JsonSerializerOptions 
         { 
@@ -621,7 +621,7 @@ class PortalApiService : IPortalApiService
     {
         try
         {
-            string licenseNumber = _licenseService.GetLicenseNumber();
+            string licenseNumber = _licenseSpringService.GetLicenseNumber();
 
             if (string.IsNullOrEmpty(licenseNumber))
                 return;

@@ -134,7 +134,7 @@ public partial class MainPageViewModel : ObservableObject
         AppSettings.LastViewMode = IsCarouselView ? CarouselMode : GridMode;
     }
 
-    public void SetAreaIntersect()
+    public void UpdateOrientationFromDisplay()
     {
         var display = DeviceDisplay.Current.MainDisplayInfo;
         UpdateOrientation(display.Width > display.Height);

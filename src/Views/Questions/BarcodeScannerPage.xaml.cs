@@ -190,7 +190,7 @@ public partial class BarcodeScannerPage : ContentPage, IQueryAttributable
         }
     }
 
-    private void TakePicBtnClicked(object sender, EventArgs e)
+    private void CancelBtnClicked(object sender, EventArgs e)
     {
         GoBackToSurvey();
     }

@@ -19,10 +19,10 @@ public partial class IOSSettingsPage : ContentPage {
     /// 设置iOS特定的设置项
     /// </summary>
     private void SetIOSSpecificItems() {
-        List<string> WifiSettingList = ["WifiSetting", "ApplicationSettings"];
+        List<string> items = ["WifiSetting", "ApplicationSettings"];
         var collectionView = this.FindByName<CollectionView>("SettingsCollectionView");
         if (collectionView != null) {
-            collectionView.ItemsSource = WifiSettingList;
+            collectionView.ItemsSource = items;
         }
     }
 

@@ -132,11 +132,11 @@ public partial class LicenseSpringPage : ContentPage
 
         switch (e)
         {
-            case { NewTextValue: { } newNonNullTextValueNotNull } when !string.IsNullOrEmpty(newNonNullTextValueNotNull) || string.IsNullOrEmpty(e.OldTextValue):
+            case { NewTextValue: { } newText } when !string.IsNullOrEmpty(newText) || string.IsNullOrEmpty(e.OldTextValue):
             {
-                if (newNonNullTextValueNotNull != null)
+                if (newText != null)
                 {
-                    var newValue = newNonNullTextValueNotNull.ToUpper();
+                    var newValue = newText.ToUpper();
                     // Filtre simple : enlève . et ,
                     newValue = new string(newValue.Where(c => c != '.' && c != ',').ToArray());
                     if (vm.ErrorOpacity != 0)
@@ -158,7 +158,7 @@ public partial class LicenseSpringPage : ContentPage
                 break;
             }
             
-            case { NewTextValue: var newNonNullTextValueNull, OldTextValue: var oldValue } when string.IsNullOrEmpty(newNonNullTextValueNull) && string.IsNullOrEmpty(oldValue):
+            case { NewTextValue: var newText, OldTextValue: var oldValue } when string.IsNullOrEmpty(newText) && string.IsNullOrEmpty(oldValue):
                 FocusPreviousOne((Entry)sender);
                 break;
         }
