@@ -34,7 +34,7 @@ namespace EvnoNex.Resources.Converters
 
             // If value is not QuestionModel, use fallback logic and apply invert
             if (value is not QuestionModel question || question.Result == null)
-                return invert ? true : false;
+                return invert;
 
             bool result = question.Type switch
             {

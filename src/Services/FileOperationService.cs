@@ -28,7 +28,7 @@ namespace EvnoNex.Services
                 string fileName = Path.GetFileName(result.FullPath);
                 string? savedFormName = await _formTemplateRepository.AddFormTemplateAsync(stream, fileName).ConfigureAwait(false);
 
-                return savedFormName ?? throw new InvalidOperationException($"The selected JSON file is invalid and cannot be saved.");
+                return savedFormName ?? throw new InvalidOperationException("The selected JSON file is invalid and cannot be saved.");
             }
             catch (Exception ex)
             {

@@ -364,8 +364,7 @@ namespace EvnoNex.Services
             {
             }
 
-            var result = packages.Distinct().ToList();
-            return result;
+            return packages.Distinct().ToList();
         }
 
         private static bool IsLikelyNuGetPackage(string assemblyName)

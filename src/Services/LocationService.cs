@@ -83,8 +83,7 @@ public class LocationService : ILocationService, IDisposable
         }
 
         // If current location finished first, use it
-        var currentLocation = await currentLocationTask.ConfigureAwait(false);
-        return currentLocation;
+        return await currentLocationTask.ConfigureAwait(false);
     }
 
     /// <summary>

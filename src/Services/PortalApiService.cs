@@ -612,8 +612,7 @@ class PortalApiService : IPortalApiService
             var response = await _httpClient.SendAsync(request);
             response.EnsureSuccessStatusCode();
 
-            var result = await response.Content.ReadAsStringAsync();
-            return result;
+            return await response.Content.ReadAsStringAsync();
         }, "GetClientName");
     }
 

@@ -35,7 +35,7 @@ namespace EvnoNex.Services
                 },
                 {
                     QuestionType.Decimal.ToStringValue(),
-                    (question, sender, e) => question.Result = Convert.ToString(((TextChangedEventArgs)e).NewTextValue, CultureInfo.CurrentCulture)
+                    (question, sender, e) => question.Result = ((TextChangedEventArgs)e).NewTextValue
                 },
                 {
                     QuestionType.Integer.ToStringValue(),
@@ -172,7 +172,7 @@ namespace EvnoNex.Services
                         {
                             var values = question.Choices.Select(int.Parse).ToList();
                             var average = (values.Max() + values.Min()) / 2;
-                            question.Result = average == 0 ? 0 : average;
+                            question.Result = average;
                         }
                         catch (Exception ex)
                         {

@@ -17,14 +17,14 @@ namespace EvnoNex.Services
             {
                 [QuestionType.Invalid.ToStringValue()] = q => false,
                 [QuestionType.SelectOne.ToStringValue()] = q => string.IsNullOrWhiteSpace(q.Result?.ToString() ?? string.Empty),
-                [QuestionType.SelectMultiple.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()?.ToString()),
+                [QuestionType.SelectMultiple.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()),
                 [QuestionType.Text.ToStringValue()] = q => string.IsNullOrWhiteSpace(q.Result?.ToString() ?? string.Empty),
                 [QuestionType.Decimal.ToStringValue()] = q => !float.TryParse(q.Result?.ToString(), out _),
                 [QuestionType.Integer.ToStringValue()] = q => q.Result is null || !long.TryParse(q.Result.ToString(), out _),
                 [QuestionType.Date.ToStringValue()] = q => false,
                 [QuestionType.Rank.ToStringValue()] = q => false,
                 [QuestionType.Image.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 },
-                [QuestionType.Barcode.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()?.ToString()),
+                [QuestionType.Barcode.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()),
                 [QuestionType.Location.ToStringValue()] = q => q.Result is not Coordinates coordinates || (coordinates.Longitude == 0 && coordinates.Latitude == 0),
                 [QuestionType.Slider.ToStringValue()] = q => false,
                 [QuestionType.Enumeration.ToStringValue()] = q => q.Result is not ObservableCollection<int> { Count: > 0 },
@@ -39,7 +39,7 @@ namespace EvnoNex.Services
                 [QuestionType.SelectOne.ToStringValue()] = q => string.IsNullOrWhiteSpace(q.Result?.ToString() ?? string.Empty)
                     ? ValidationResult.Invalid(AppResources.ValidationErrorSelectOneEmpty)
                     : ValidationResult.Valid(),
-                [QuestionType.SelectMultiple.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()?.ToString())
+                [QuestionType.SelectMultiple.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault())
                     ? ValidationResult.Invalid(AppResources.ValidationErrorSelectMultipleEmpty)
                     : ValidationResult.Valid(),
                 [QuestionType.Text.ToStringValue()] = q => string.IsNullOrWhiteSpace(q.Result?.ToString() ?? string.Empty)
@@ -76,7 +76,7 @@ namespace EvnoNex.Services
                 [QuestionType.Image.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 }
                     ? ValidationResult.Invalid(AppResources.ValidationErrorImageEmpty)
                     : ValidationResult.Valid(),
-                [QuestionType.Barcode.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault()?.ToString())
+                [QuestionType.Barcode.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault())
                     ? ValidationResult.Invalid(AppResources.ValidationErrorBarcodeEmpty)
                     : ValidationResult.Valid(),
                 [QuestionType.Location.ToStringValue()] = q => q.Result is Coordinates coordinates && (coordinates.Longitude != 0 || coordinates.Latitude != 0 || coordinates.Altitude != 0)

@@ -26,8 +26,6 @@ namespace EvnoNex.Views
 			resources.Add("ImageTemplate", imageTemplate);
 
 			var questionTemplateSelector = new QuestionTemplateSelector { StringTemplate = stringTemplate, ImageTemplate = imageTemplate };
-			questionTemplateSelector.StringTemplate = stringTemplate;
-			questionTemplateSelector.ImageTemplate = imageTemplate;
 			resources.Add("QuestionTemplateSelector", questionTemplateSelector);
 			Resources = resources;
 

@@ -6,7 +6,7 @@ namespace EvnoNex.Views;
 
 public partial class EditFormPage : ContentPage
 {
-    private sealed partial class StringTemplateLoader
+    private sealed class StringTemplateLoader
     {
         internal EditFormPage? root;
 

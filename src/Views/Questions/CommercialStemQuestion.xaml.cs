@@ -84,7 +84,6 @@ public partial class CommercialStemQuestion : ContentView
             BuildEtatTigeSection();
 
             BuildFieldsLayout();
-            return;
         });
 
         // Défauts rafraîchis hors thread principal
@@ -671,7 +670,7 @@ public partial class CommercialStemQuestion : ContentView
         var checkbox = new CheckBox { IsChecked = isChecked };
         checkbox.CheckedChanged += (_, e) => onChanged(e.Value);
 
-        var hsl = new HorizontalStackLayout
+        return new HorizontalStackLayout
         {
             Spacing = 0,
             Padding = 0,
@@ -682,8 +681,6 @@ public partial class CommercialStemQuestion : ContentView
                 new Label { Text = text, VerticalOptions = LayoutOptions.Center, FontSize = 12 }
             }
         };
-
-        return hsl;
     }
 
     private View CreateEntailleCheckItem(CommercialStemEntry stem)
@@ -731,15 +728,13 @@ public partial class CommercialStemQuestion : ContentView
             BuildEtatTigeSection(); // Rebuild pour afficher/masquer le nb d'entailles
         };
 
-        var hsl = new HorizontalStackLayout
+        return new HorizontalStackLayout
         {
             Spacing = 0,
             Padding = 0,
             VerticalOptions = LayoutOptions.Center,
             Children = { checkbox, label }
         };
-
-        return hsl;
     }
 
     // ------------------------------------------------------------------

@@ -50,14 +50,14 @@ public partial class EnumerationQuestion : ContentView
         {
             if (textEvent.NewTextValue != null && (textEvent.NewTextValue.Contains('.') || textEvent.NewTextValue.Contains(',')))
             {
-                ((Entry)sender).Text = new string(textEvent.NewTextValue.Where(c => c != '.' && c != ',').ToArray());
+                entry.Text = new string(textEvent.NewTextValue.Where(c => c != '.' && c != ',').ToArray());
                 return;
             }
             else if (int.TryParse(textEvent.NewTextValue, out int value))
             {
                 if (value < 0 || value > 9999)
                 {
-                    ((Entry)sender).Text = textEvent.OldTextValue;
+                    entry.Text = textEvent.OldTextValue;
                     return;
                 }
             }

@@ -1,10 +1,10 @@
-#pragma warning disable
+using EvnoNex.ViewModels;
 
 namespace EvnoNex.Views.Questions;
 
-public partial class InvalidQuestion : global::Microsoft.Maui.Controls.ContentView
+public partial class InvalidQuestion : ContentView
 {
-    public InvalidQuestion(EvnoNex.ViewModels.SurveyViewModel surveyViewModel) {
+    public InvalidQuestion(SurveyViewModel surveyViewModel) {
         InitializeComponent();
         BindingContext = surveyViewModel;
     }
