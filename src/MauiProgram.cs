@@ -58,7 +58,7 @@ namespace EvnoNex {
 
             // Register Application Database Service (Singleton for database management)
             builder.Services.AddSingleton<IIpsService>(
-                new IpsService(DirectoryConst.IpsDatabasePath, "Inventaire_terrain.ips"));
+                new IpsService(DirectoryConst.IpsDatabasePath, DirectoryConst.IPS_DATABASE_ASSET_NAME));
 
             // Register Environmental API Service (Singleton to maintain cache across app)
             builder.Services.AddSingleton<IEnvironmentApiService, EnvironmentApiService>();

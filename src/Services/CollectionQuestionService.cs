@@ -8,11 +8,11 @@ namespace EvnoNex.Services
     {
         private static readonly HashSet<string> _collectionMetadataKeys = new HashSet<string>
         {
-            "_collectionParent",
-            "_collectionParentDescription",
-            "_collectionParentRequired",
-            "_collectionInstance",
-            "_collectionIndex"
+            COLLECTION_PARENT_KEY,
+            COLLECTION_PARENT_DESCRIPTION_KEY,
+            COLLECTION_PARENT_REQUIRED_KEY,
+            COLLECTION_INSTANCE_KEY,
+            COLLECTION_INDEX_KEY
         };
 
         private static void CopyNonCollectionExtensionData(QuestionModel source, QuestionModel target)
@@ -74,7 +74,7 @@ namespace EvnoNex.Services
                             Identifier = false
                         };
                         // Store the nested questions so EnterCollection can access them
-                        introduction.SetExtensionValue("questions", nestedQuestions);
+                        introduction.SetNestedQuestions(nestedQuestions);
                         expandedQuestions.Add(introduction);
                     }
                 }
@@ -143,7 +143,7 @@ namespace EvnoNex.Services
                 Required = isRequired,
                 Identifier = false
             };
-            introduction.SetExtensionValue("questions", nestedQuestionsList);
+            introduction.SetNestedQuestions(nestedQuestionsList);
 
             return introduction;
         }

@@ -185,7 +185,7 @@ namespace EvnoNex.Services
         /// <returns>Directory path for the form's images</returns>
         public string GetAppDataImageDirectory(string formId)
         {
-            return Path.Combine(DirectoryConst.AppDataDirectory, "Images", formId);
+            return Path.Combine(DirectoryConst.AppDataImagesDirectory, formId);
         }
 
         private static async Task<string?> ProcessImageFileAsync(FileResult photo)

@@ -511,7 +511,7 @@ class PortalApiService : IPortalApiService
                     Result = new List<List<QuestionModel>>(),
                     Choices = new List<string>()
                 };
-                collectionModel.SetExtensionValue("questions", templateQuestions);
+                collectionModel.SetNestedQuestions(templateQuestions);
                 finalQuestions.Add(collectionModel);
             }
             else if (string.IsNullOrEmpty(collectionParent))
@@ -553,7 +553,7 @@ class PortalApiService : IPortalApiService
                 };
 
                 // Add pseudo-question with structure template
-                collectionQuestion.SetExtensionValue("questions", questionsTemplate);
+                collectionQuestion.SetNestedQuestions(questionsTemplate);
 
                 finalQuestions.Add(collectionQuestion);
                 processedCollections.Add(collectionParent);

@@ -43,7 +43,7 @@ namespace EvnoNex.Services
                 },
                 {
                     QuestionType.Date.ToStringValue(),
-                    (question, sender, e) => question.Result = ((DateChangedEventArgs)e).NewDate.ToString("yyyy-MM-dd")
+                    (question, sender, e) => question.Result = ((DateChangedEventArgs)e).NewDate.ToString(DATE_FORMAT)
                 },
                 {
                     QuestionType.Barcode.ToStringValue(),

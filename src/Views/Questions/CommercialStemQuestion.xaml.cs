@@ -185,7 +185,7 @@ public partial class CommercialStemQuestion : ContentView
             Content = content,
             Padding = new Thickness(4),
             Margin = new Thickness(4),
-            HeightRequest = 55,
+            HeightRequest = CommercialStemConst.FIELD_HEIGHT,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 8 }
         };
 
@@ -234,7 +234,7 @@ public partial class CommercialStemQuestion : ContentView
         {
             Title = string.Empty,
             ItemsSource = items,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalOptions = LayoutOptions.Center
         };
@@ -254,7 +254,7 @@ public partial class CommercialStemQuestion : ContentView
             Placeholder = string.Empty,
             Keyboard = Keyboard.Numeric,
             Text = currentValue,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalOptions = LayoutOptions.Center
         };
@@ -298,7 +298,7 @@ public partial class CommercialStemQuestion : ContentView
             Text = stem.Diameter?.ToString() ?? "",
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center
         };
 
@@ -322,7 +322,7 @@ public partial class CommercialStemQuestion : ContentView
             Text = stem.Species ?? "",
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center
         };
 
@@ -347,7 +347,7 @@ public partial class CommercialStemQuestion : ContentView
         {
             Title = string.Empty,
             ItemsSource = defauts,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center,
             VerticalOptions = LayoutOptions.Center
         };
@@ -384,7 +384,7 @@ public partial class CommercialStemQuestion : ContentView
             Text = stem.Sciage?.ToString() ?? "",
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center
         };
 
@@ -408,7 +408,7 @@ public partial class CommercialStemQuestion : ContentView
             Text = stem.Deroulage?.ToString() ?? "",
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
-            FontSize = 10,
+            FontSize = CommercialStemConst.FIELD_FONT_SIZE,
             HorizontalTextAlignment = TextAlignment.Center
         };
 
