@@ -10,13 +10,13 @@ public class PermissionService : IPermissionService
     {
         var permissionCheckTasks = GetPermissionCheckTasks();
 
-        // Step 1: Await everything at once
+        // Await everything at once
         var statuses = await Task.WhenAll(permissionCheckTasks);
         PermissionStatus statusLocationWhenInUse = statuses[0];
         PermissionStatus statusCamera = statuses[1];
         PermissionStatus[] filePermissionStatuses = statuses.Skip(2).ToArray();
 
-        // Step 2: Request everything at once as needed
+        // Request everything at once as needed
         var requestTasks = new List<Task<PermissionStatus>>();
 
         // Ensure file permissions (Android and iOS)
@@ -41,7 +41,7 @@ public class PermissionService : IPermissionService
                 statusCamera = results[index++];
         }
 
-        // Step 3: Final verification
+        // Final verification
         bool allRequiredPermissionsGranted = AreAllFilePermissionsGranted(filePermissionResults) &&
                                              statusLocationWhenInUse == PermissionStatus.Granted &&
                                              statusCamera == PermissionStatus.Granted;

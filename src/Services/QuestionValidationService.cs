@@ -99,7 +99,7 @@ namespace EvnoNex.Services
             if (question == null)
                 return true;
 
-            // Ao nicht answerable Fragen sind immer gültig
+            // Nicht beantwortbare Fragen sind immer gültig
             if (!question.IsAnswerable())
                 return false;
 
@@ -117,7 +117,7 @@ namespace EvnoNex.Services
             if (question == null)
                 return ValidationResult.Invalid(AppResources.ValidationErrorGeneric);
 
-            // Ao nicht answerable Fragen sind immer gültig
+            // Nicht beantwortbare Fragen sind immer gültig
             if (!question.IsAnswerable())
                 return ValidationResult.Valid();
 

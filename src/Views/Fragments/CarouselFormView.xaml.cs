@@ -4,7 +4,7 @@ using System;
 
 namespace EvnoNex.Views
 {
-    public partial class CarouselFormView : ContentView // Explicitly use MAUI ContentView
+    public partial class CarouselFormView : ContentView
     {
         public CarouselFormView()
         {

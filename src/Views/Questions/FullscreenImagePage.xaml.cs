@@ -22,7 +22,7 @@ public partial class FullscreenImagePage : ContentPage, IQueryAttributable
       {
         MainThread.BeginInvokeOnMainThread(() =>
         {
-          // ✅ WICHTIG: URL-Decodierung durchführen
+          // WICHTIG: URL-Decodierung durchführen
           var decodedPath = Uri.UnescapeDataString(imagePath);
 
           if (File.Exists(decodedPath))
@@ -38,7 +38,7 @@ public partial class FullscreenImagePage : ContentPage, IQueryAttributable
       }
     }
 
-    // ✅ Question Index verarbeiten (falls vorhanden)
+    // Question Index verarbeiten (falls vorhanden)
     if (query.TryGetValue(QUESTION_INDEX_KEY, out var questionIndexValue))
     {
       if (questionIndexValue is string indexString &&
@@ -52,25 +52,25 @@ public partial class FullscreenImagePage : ContentPage, IQueryAttributable
 
   private async void OnCloseButtonClicked(object sender, EventArgs e)
   {
-    // ✅ Zurück zur vorherigen Seite
+    // Zurück zur vorherigen Seite
     await NavigateBack();
   }
 
   private async void OnImageTapped(object sender, EventArgs e)
   {
-    // ✅ Tap auf das Bild schließt die Ansicht
+    // Tap auf das Bild schließt die Ansicht
     await NavigateBack();
   }
 
   private async Task NavigateBack()
   {
-    var vm = (SurveyViewModel)BindingContext; // ✅ Bestehendes SurveyViewModel nutzen
+    var vm = (SurveyViewModel)BindingContext; // Bestehendes SurveyViewModel nutzen
     await Shell.Current.GoToAsync("..",
         new Dictionary<string, object>
         {
                     { "cleanup", "False" },
                     { QUESTION_INDEX_KEY, vm.CurrentQuestionIndex.ToString() },
-                    { "LoadBackup", "True" }, // ✅ Lade Backup beim Zurückkehren
+                    { "LoadBackup", "True" }, // Lade Backup beim Zurückkehren
         });
   }
 }

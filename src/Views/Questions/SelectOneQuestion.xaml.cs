@@ -13,7 +13,7 @@ namespace EvnoNex.Views.Questions;
 
 public partial class SelectOneQuestion : ContentView, IDisposable
 {
-    // ✅ Property dans le code-behind
+    // Property dans le code-behind
     public static readonly BindableProperty ChoiceItemsProperty = BindableProperty.Create(
         nameof(ChoiceItems),
         typeof(ObservableCollection<ChoiceItem>),
@@ -31,7 +31,7 @@ public partial class SelectOneQuestion : ContentView, IDisposable
     private bool _isInitializing;
     private PropertyChangedEventHandler? _viewModelPropertyChangedHandler;
 
-    // ✅ Constructeur avec dépendance injectée dans le code-behind
+    // Constructeur avec dépendance injectée dans le code-behind
     public SelectOneQuestion(SurveyViewModel viewModel)
     {
         InitializeComponent();
@@ -61,7 +61,7 @@ public partial class SelectOneQuestion : ContentView, IDisposable
 
         _isInitializing = true;
 
-        // ✅ Nettoyer AVANT de clear la collection
+        // Nettoyer AVANT de clear la collection
         UnsubscribeAllChoiceItemHandlers();
 
         string? currentResult = viewModel.CurrentQuestion.Result as string;
@@ -73,7 +73,7 @@ public partial class SelectOneQuestion : ContentView, IDisposable
             bool isChecked = currentResult == choice;
             var item = new ChoiceItem(choice, isChecked);
 
-            // ✅ Stocker le handler pour le retirer plus tard
+            // Stocker le handler pour le retirer plus tard
             PropertyChangedEventHandler handler = (s, e) =>
             {
                 if (e.PropertyName == nameof(ChoiceItem.IsChecked) && !_isInitializing)
@@ -91,7 +91,7 @@ public partial class SelectOneQuestion : ContentView, IDisposable
         _isInitializing = false;
     }
 
-    // ✅ Libérer les handlers individuels
+    // Libérer les handlers individuels
     private void UnsubscribeAllChoiceItemHandlers()
     {
         foreach (var pair in _choiceItemHandlers)
@@ -148,7 +148,7 @@ public partial class SelectOneQuestion : ContentView, IDisposable
 
     public void Dispose()
     {
-        // ✅ Appeler UnsubscribeAllChoiceItemHandlers pour Dispose aussi
+        // Appeler UnsubscribeAllChoiceItemHandlers pour Dispose aussi
         UnsubscribeAllChoiceItemHandlers();
 
         if (BindingContext is SurveyViewModel vm && _viewModelPropertyChangedHandler != null)
