@@ -237,7 +237,7 @@ namespace EvnoNex.Services
             }
         }
 
-        private static int GetEnumerationEntryIndex(Entry entry)
+        internal static int GetEnumerationEntryIndex(Entry entry)
         {
             var parent = entry.Parent;
             CollectionView? collectionView = null;

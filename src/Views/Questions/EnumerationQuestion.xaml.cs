@@ -36,7 +36,7 @@ public partial class EnumerationQuestion : ContentView
             var entries = collectionView.GetVisualTreeDescendants().OfType<Entry>().ToList();
             foreach (var entry in entries)
             {
-                int i = (collectionView.ItemsSource as System.Collections.IList)?.IndexOf(entry.BindingContext) ?? -1;
+                int i = Services.QuestionResultService.GetEnumerationEntryIndex(entry);
                 if (i >= 0 && i < results.Count)
                     entry.Text = results[i].ToString();
             }
