@@ -29,7 +29,7 @@ public partial class EntriesPage : ContentPage
         base.OnAppearing();
         Application.Current.Dispatcher.Dispatch(() => ViewModel.IsLoading = true);
         ViewModel.OnAppearing();
-        Task.Run(CreateSortingPage).ConfigureAwait(false);
+        CreateSortingPage();
     }
 
     protected override void OnDisappearing()

@@ -70,11 +70,11 @@ namespace EvnoNex
             {
                 base.OnAppearing();
                 
-                // Đảm bảo NavigationPage được thiết lập đúng
-                await Task.Delay(SHELL_NAVIGATION_DELAY_MS);
-                
                 // Đăng ký lắng nghe sự kiện thay đổi kích thước màn hình
                 DeviceDisplay.Current.MainDisplayInfoChanged += OnMainDisplayInfoChanged;
+                
+                // Đảm bảo NavigationPage được thiết lập đúng
+                await Task.Delay(SHELL_NAVIGATION_DELAY_MS);
                 
                 // Đặt hiển thị dựa trên ViewModel
                 if (BindingContext is MainPageViewModel viewModel)

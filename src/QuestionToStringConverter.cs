@@ -107,7 +107,7 @@ namespace EvnoNex.Resources.Converters
                         ? FormatCommercialStemResult(stems)
                         : AppResources.NoResult,
 
-                var t when t == QuestionType.Location.ToStringValue() =>
+                var t when t == QuestionType.Location.ToStringValue() && question.Result is not List<Coordinates> =>
                     question.Result is Coordinates coords 
                         ? FormatLocationResult(coords, culture)
                         : AppResources.NoResult,

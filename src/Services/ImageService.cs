@@ -396,8 +396,8 @@ namespace EvnoNex.Services
                     {
                         canvas.Translate(src.Height, 0f);
                         canvas.RotateDegrees(90f);
-                        canvas.Scale(-1f, 1f);
-                        canvas.Translate(-src.Width, 0f);
+                        canvas.Scale(1f, -1f);
+                        canvas.Translate(0f, -src.Height);
                         canvas.DrawBitmap(src, 0f, 0f);
                     }
                     break;
@@ -416,8 +416,8 @@ namespace EvnoNex.Services
                     {
                         canvas.Translate(0f, src.Width);
                         canvas.RotateDegrees(270f);
-                        canvas.Scale(-1f, 1f);
-                        canvas.Translate(-src.Height, 0f);
+                        canvas.Scale(1f, -1f);
+                        canvas.Translate(0f, -src.Height);
                         canvas.DrawBitmap(src, 0f, 0f);
                     }
                     break;

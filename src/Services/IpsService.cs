@@ -14,6 +14,7 @@ internal sealed class IpsService : IIpsService
 
     private readonly string _dbPath;
     private readonly string _assetName;
+    private readonly SemaphoreSlim _copyLock = new(1, 1);
 
     public IpsService(string dbPath, string assetName)
     {
@@ -76,15 +77,31 @@ internal sealed class IpsService : IIpsService
             return;
         }
 
+        // One copy at a time: a query waits for the copy under way
+        await _copyLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            using var assetStream = await FileSystem.OpenAppPackageFileAsync(_assetName).ConfigureAwait(false);
-            using var fileStream = System.IO.File.Create(_dbPath);
-            await assetStream.CopyToAsync(fileStream).ConfigureAwait(false);
+            if (File.Exists(_dbPath))
+            {
+                return;
+            }
+
+            // Copied beside it, then moved in place: a copy cut short leaves no database at the path
+            var tempPath = _dbPath + ".tmp";
+            using (var assetStream = await FileSystem.OpenAppPackageFileAsync(_assetName).ConfigureAwait(false))
+            using (var fileStream = System.IO.File.Create(tempPath))
+            {
+                await assetStream.CopyToAsync(fileStream).ConfigureAwait(false);
+            }
+            System.IO.File.Move(tempPath, _dbPath);
         }
         catch (Exception)
         {
             // Ignorer les erreurs ici : l'appelant gèrera l'absence de données
+        }
+        finally
+        {
+            _copyLock.Release();
         }
     }
 

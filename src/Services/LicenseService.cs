@@ -218,8 +218,8 @@ namespace EvnoNex.Services
                 packages.AddRange(GetMinimalKnownPackages());
             }
 
-            // Entfernt die Duplikate
-            return packages.Distinct().ToList();
+            // Entfernt die Duplikate: one entry per package, the version of the known list or the project file before the assembly's
+            return packages.GroupBy(package => package.name, StringComparer.OrdinalIgnoreCase).Select(group => group.Last()).ToList();
         }
 
         private static bool IsRunningInDevelopmentEnvironment()
@@ -348,7 +348,7 @@ namespace EvnoNex.Services
                     {
                         var assemblyName = assembly.GetName();
                         var name = assemblyName.Name;
-                        var ver = assemblyName.Version?.ToString() ?? "1.0.0";
+                        var ver = assemblyName.Version?.ToString(3) ?? "1.0.0";
 
                         if (!string.IsNullOrEmpty(name) && IsLikelyNuGetPackage(name))
                         {

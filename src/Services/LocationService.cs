@@ -136,6 +136,7 @@ public class LocationService : ILocationService, IDisposable
             _isCheckingLocation = true;
 
             var locationRequest = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
+            _cancellationTokenSource?.Dispose();
             _cancellationTokenSource = new CancellationTokenSource();
 
             var locationTask = Geolocation.Default.GetLocationAsync(locationRequest, _cancellationTokenSource.Token);

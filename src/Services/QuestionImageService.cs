@@ -23,7 +23,8 @@ public class QuestionImageService : IQuestionImageService
 
             EnsureQuestionImagesDirectory();
             var filePath = GetQuestionImagePath(id);
-            await File.WriteAllBytesAsync(filePath, data);
+            await File.WriteAllBytesAsync(filePath + ".tmp", data);
+            File.Move(filePath + ".tmp", filePath, true); // a write cut short leaves no image at the path
         }
         catch (Exception exception)
         {

@@ -79,7 +79,7 @@ namespace EvnoNex.Services
                 [QuestionType.Barcode.ToStringValue()] = q => (q.Result as ObservableCollection<string>) is not { Count: > 0 } || string.IsNullOrWhiteSpace((q.Result as ObservableCollection<string>)?.FirstOrDefault())
                     ? ValidationResult.Invalid(AppResources.ValidationErrorBarcodeEmpty)
                     : ValidationResult.Valid(),
-                [QuestionType.Location.ToStringValue()] = q => q.Result is Coordinates coordinates && (coordinates.Longitude != 0 || coordinates.Latitude != 0 || coordinates.Altitude != 0)
+                [QuestionType.Location.ToStringValue()] = q => q.Result is Coordinates coordinates && (coordinates.Longitude != 0 || coordinates.Latitude != 0)
                     ? ValidationResult.Valid()
                     : ValidationResult.Invalid(AppResources.ValidationErrorLocationEmpty),
                 [QuestionType.Slider.ToStringValue()] = q => ValidationResult.Valid(),

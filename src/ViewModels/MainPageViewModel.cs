@@ -82,6 +82,8 @@ public partial class MainPageViewModel : ObservableObject
         try
         {
             FormItems.Clear();
+            SelectedFormItem = null;
+            SelectedItem = VersionText = null;
             foreach (var form in _formTemplateRepository.GetFormTemplates())
                 FormItems.Add(new FormItem
                 {

@@ -69,6 +69,7 @@ public class AnswersTests : IClassFixture<PortalFixture>, IDisposable
         Write("P2", "Inventaire", "2024-05-02_08:00:00");
         var releve = Write("A7", "Relevé", "2024-05-03_08:00:00");
         Write("P1", "Martelage", "2024-05-01_08:00:00", uploaded: true);
+        new SurveyApp().ShowTab<EntriesPage>().ToolbarItems[0].SendClicked(); // tapped as soon as the tab shows
         var (page, entries) = await ShowEntries(new SurveyApp());
         Assert.Equal("A7 P2 P1", Names(entries));
         Assert.False(entries.IsEmpty);

@@ -3,9 +3,12 @@ using Camera.MAUI;
 using EvnoNex.Models;
 using EvnoNex.Resources.Constant;
 using EvnoNex.Resources.Localization;
+using EvnoNex.Services;
+using EvnoNex.Services.Interfaces;
 using EvnoNex.Views;
 using EvnoNex.Views.Fragments;
 using EvnoNex.Views.Questions;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Media;
@@ -122,7 +125,7 @@ public class DeviceQuestionTests : IDisposable
         var app = new SurveyApp();
         await app.Start("""
             { "title": "Tiges", "questions": [ { "name": "tiges", "type": "commercial_stem", "required": true,
-              "enabledFields": ["species", "diameter", "defaut", "sciage", "deroulage"], "options": { "species": ["ERS", "BOJ"] } } ] }
+              "enabledFields": ["species", "diameter", "hauteur", "defaut", "sciage", "deroulage"], "options": { "species": ["ERS", "BOJ"] } } ] }
             """);
         app.ShowQuestionInPage();
         var view = app.View<CommercialStemQuestion>();
@@ -143,6 +146,7 @@ public class DeviceQuestionTests : IDisposable
         Pick<DhpPickerFragment>(AppResources.StemDhp, "24");
         Pick<SciagePickerFragment>(AppResources.StemSciage, "30");
         Pick<DeroulagePickerFragment>(AppResources.StemDeroulage, "10");
+        fields.Find<Entry>().Single().Text = "12m"; // the height, a unit typed after it
         fields.Find<Picker>().Single().SelectedItem = "Carie du tronc";
         await DefectsListed(3); // the defects of its class, M, filled in from the database
 
@@ -157,8 +161,41 @@ public class DeviceQuestionTests : IDisposable
 
         var stems = (List<CommercialStemEntry>)(await app.Finish("Tiges")).Questions[0].Result!;
         Assert.Equal(new[] { ("ERS", 24), ("BOJ", 40) }, stems.Select(s => (s.Species!, s.Diameter!.Value)));
-        Assert.Equal(("Carie du tronc", "M", 30, 10), (stems[0].Defaut, stems[0].Mscr, stems[0].Sciage, stems[0].Deroulage));
+        Assert.Equal(("Carie du tronc", "M", 30, 10, 12), (stems[0].Defaut, stems[0].Mscr, stems[0].Sciage, stems[0].Deroulage, stems[0].Hauteur));
         Assert.Equal(("Carie du tronc", "M"), (stems[1].Defaut, stems[1].Mscr));
+    }
+
+    /// <summary>The database's defects, its first answer late.</summary>
+    private sealed class LateFirstAnswer(IIpsService ips) : IIpsService
+    {
+        private int _asked;
+
+        public async Task<IReadOnlyList<string>> GetDefautsAsync(string? essence = null, string? mscr = null)
+        {
+            if (Interlocked.Increment(ref _asked) == 1)
+                await Task.Delay(500);
+            return await ips.GetDefautsAsync(essence, mscr);
+        }
+
+        public Task<string?> GetMscrForDefautAsync(string defaut, string? essence = null) => ips.GetMscrForDefautAsync(defaut, essence);
+    }
+
+    [Fact]
+    public async Task A_late_defect_list_does_not_replace_that_of_the_species_picked_since()
+    {
+        var app = new SurveyApp(s => s.AddSingleton<IIpsService>(new LateFirstAnswer(new IpsService(DirectoryConst.IpsDatabasePath, DirectoryConst.IPS_DATABASE_ASSET_NAME))));
+        await app.Start("""
+            { "title": "Tiges", "questions": [ { "name": "tiges", "type": "commercial_stem", "enabledFields": ["species", "defaut"], "options": { "species": ["ERS"] } } ] }
+            """);
+        app.ShowQuestionInPage();
+        var fields = app.View<CommercialStemQuestion>().FindByName<Grid>("FieldsLayout");
+        var border = (Border)fields.Find<Label>().Single(l => l.Text == AppResources.StemSpecies).Parent!.Parent!;
+        border.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(border);
+        app.Page.Find<EssencePickerFragment>().Single(f => f.IsVisible).Find<Button>().Single(b => b.Text == "ERS").SendClicked();
+
+        await SurveyApp.Until(() => fields.Find<Picker>().Single().ItemsSource!.Count == 7);
+        await Task.Delay(700); // the first query, with no species, has answered
+        Assert.Equal(7, fields.Find<Picker>().Single().ItemsSource!.Count);
     }
 
     [Fact]

@@ -60,6 +60,12 @@ public class DeviceServiceTests : IDisposable
             Assert.True(upright.GetPixel(10, 35).Blue > 200 && upright.GetPixel(10, 35).Red < 60);
         }
         Assert.Equal(2, Directory.GetFiles(DirectoryConst.CacheDirectory, "*photo*").Length);
+        foreach (var (orientation, redOnTop) in new[] { (5, true), (7, false) }) // turned and mirrored
+        {
+            MediaPicker.Default.Photo = new FileResult(JpegWithOrientation(orientation));
+            using var upright = SKBitmap.Decode(await service.ChoosePictureByFileSelector());
+            Assert.Equal((20, 40, redOnTop, redOnTop), (upright.Width, upright.Height, upright.GetPixel(10, 5).Red > 200, upright.GetPixel(10, 35).Blue > 200));
+        }
 
         MediaPicker.Default.Photo = null;
         Assert.Null(await service.ChoosePictureByFileSelector());

@@ -87,7 +87,8 @@ public class LicenceTests
         var licences = (await service.GetAllLicensesAsync()).ToList();
         await SavedCache();
 
-        var microsoft = licences.First(l => l.Name == "Microsoft.Extensions.Http");
+        var microsoft = licences.Single(l => l.Name == "Microsoft.Extensions.Http"); // also a loaded assembly, of another version
+        Assert.DoesNotContain(licences, l => l.Version.Split('.').Length > 3);
         Assert.Equal(("Microsoft", "MIT License"), (microsoft.Author, microsoft.LicenseType));
         var other = licences.First(l => l.Name == "SkiaSharp");
         Assert.Equal(("Various", AppResources.ViewFullLicense), (other.Author, other.LicenseType));

@@ -84,6 +84,15 @@ public class MainPageTests : IClassFixture<PortalFixture>, IDisposable
 
         var (_, _, again) = await Home(Both); // the app started again
         Assert.IsType<GridFormView>(again.CurrentFormView);
+
+        _templates.RemoveNotActiveForms(new List<Form>()); // as a sync that removes them all
+        page.SendDisappearing();
+        page.SendAppearing();
+        page.SendDisappearing(); // left again at once, before its delay is over
+        await SurveyApp.Until(() => vm.FormItems.Count == 0 && !vm.IsLoading);
+        await Task.Delay(100);
+        DeviceDisplay.Current.MainDisplayInfo = new DisplayInfo(2400, 1080, 2.625);
+        Assert.Equal((null, 1080 / 2.625), (vm.SelectedFormItem, vm.CarouselContentWidth));
     }
 
     [Fact]

@@ -1,7 +1,10 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json;
 using EvnoNex.Models;
+using EvnoNex.Resources.Converters;
 using EvnoNex.Resources.Enums;
+using EvnoNex.Resources.Localization;
 
 namespace EvnoNex.Tests;
 
@@ -36,6 +39,7 @@ public class ModelAndMappingTests
             new QuestionModel { Name = "gps", Type = "location", Result = new Coordinates { Latitude = 46.8, Longitude = -71.2, Altitude = 50 } },
             new QuestionModel { Name = "compte", Type = "enumeration", Result = new ObservableCollection<int> { 1, 0 } },
             new QuestionModel { Name = "pente", Type = "slider", Result = 3 },
+            new QuestionModel { Name = "points", Type = "location", Result = new List<Coordinates> { new() { Latitude = 46.8 } } },
         });
         var path = Path.Combine(TestEnvironment.Root, "saved-form.json");
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(new { form }));
@@ -52,6 +56,8 @@ public class ModelAndMappingTests
         Assert.Equal(-71.2, Assert.IsType<Coordinates>(loaded.Questions[2].Result).Longitude);
         Assert.Equal(new[] { 1, 0 }, (ObservableCollection<int>)loaded.Questions[3].Result!);
         Assert.Equal(3, loaded.Questions[4].Result);
+        Assert.StartsWith($"{AppResources.LocationPointsCollectedLabel}: 1",
+            (string)new QuestionToStringConverter().Convert(loaded.Questions[5], typeof(string), null!, CultureInfo.InvariantCulture));
     }
 
     [Fact]

@@ -100,10 +100,27 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         return auth;
     }
 
-    private FormSyncService Sync(IServiceProvider services) => new(
+    private FormSyncService Sync(IServiceProvider services, IPortalApiService? api = null) => new(
         new FilledFormRepository(Path.Combine(_folder, "filled"), new FileOperationService(_templates)),
-        services.GetRequiredService<IPortalApiService>(), _templates,
+        api ?? services.GetRequiredService<IPortalApiService>(), _templates,
         services.GetRequiredService<IAuthenticationStateService>(), services.GetRequiredService<IQuestionImageService>());
+
+    /// <summary>The portal client, with the user's token expiring just before the first export.</summary>
+    public class ExpiringBeforeExport : DispatchProxy
+    {
+        public IPortalApiService Api = null!;
+        private bool _expired;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == nameof(IPortalApiService.ExportForms) && !_expired)
+            {
+                _expired = true;
+                ((User)args![0]!).Token = "expired";
+            }
+            return method.Invoke(Api, args);
+        }
+    }
 
     private JsonNode LastHeldForm() => JsonNode.Parse(File.ReadLines(Path.Combine(_portal.DataDir, Technicien + ".jsonl")).Last())!;
 
@@ -246,10 +263,14 @@ public class PortalSyncTests : IClassFixture<PortalFixture>, IDisposable
         var user = (await SignIn(services)).CurrentUser!;
         var expired = user.Token;
         await Task.Delay(TimeSpan.FromSeconds(PortalFixture.TokenLifetimeSeconds + 0.5));
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "filled")).FullName, "EvnoNex_ID-P-7-TYPE-Placette-DATE-2024-06-01_14:30:00-UP-0.json"),
+            """{ "form": { "title": "Placette", "questions": [ { "name": "no_placette", "type": "text", "result": "P-7" } ] } }""");
+        var api = DispatchProxy.Create<IPortalApiService, ExpiringBeforeExport>();
+        ((ExpiringBeforeExport)api).Api = services.GetRequiredService<IPortalApiService>();
 
-        var result = await Sync(services).SyncAsync(user);
+        var result = await Sync(services, api).SyncAsync(user);
 
-        Assert.Equal(("", 2), (result.ErrorMessage, result.ImportedCount));
+        Assert.Equal(("", 2, 1), (result.ErrorMessage, result.ImportedCount, result.ExportedCount));
         Assert.NotEqual(expired, user.Token);
     }
 

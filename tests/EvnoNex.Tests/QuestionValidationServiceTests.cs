@@ -25,7 +25,7 @@ public class QuestionValidationServiceTests
         { "integer", "-42", null },
         { "image", new ObservableCollection<string>(), AppResources.ValidationErrorImageEmpty },
         { "barcode", new ObservableCollection<string> { "" }, AppResources.ValidationErrorBarcodeEmpty },
-        { "location", new Coordinates { Altitude = 0 }, AppResources.ValidationErrorLocationEmpty },
+        { "location", new Coordinates { Altitude = 120 }, AppResources.ValidationErrorLocationEmpty },
         { "location", new Coordinates { Latitude = 46.8, Longitude = -71.2 }, null },
         { "enumeration", new ObservableCollection<int>(), AppResources.ValidationErrorEnumerationEmpty },
         { "commercial_stem", new List<CommercialStemEntry>(), AppResources.ValidationErrorCommercialStemEmpty },

@@ -240,6 +240,8 @@ public class SettingsTests : IClassFixture<PortalFixture>, IDisposable
 
         Assert.Equal("ABCD-EFGH-IJKL-MNOP", key.Key);
         Assert.Equal((true, AppResources.CheckLicenseNumber, 0d, false), (key.IsModalVisible, key.ModalMessage, key.ErrorOpacity, key.IsLoading));
+        entries[1].Text = ""; // its last character deleted
+        Assert.Equal((true, "ABCD-    -IJKL-MNOP"), (entries[0].IsFocused, key.Key));
         Assert.True(page.SendBackButtonPressed());
         Assert.Null(Shell.Current.CurrentPage);
     }

@@ -40,7 +40,7 @@ public class SurveyTests
         var app = new SurveyApp();
         await app.Start(Inventaire);
 
-        app.View<TextQuestion>().FindByName<Editor>("TextEditor").Text = "P/12";
+        app.View<TextQuestion>().FindByName<Editor>("TextEditor").Text = "P/12\n"; // ended with the enter key
         app.Next();
         app.View<IntegerQuestion>().FindByName<Entry>("TextEntryInteger").Text = "24";
         app.Next();

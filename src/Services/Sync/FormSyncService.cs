@@ -127,6 +127,10 @@ namespace EvnoNex.Services
                         _filledFormRepository.MarkAsUploaded(form);
                         exported++;
                     }
+                    catch (HttpRequestException authEx) when (authEx.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+                    {
+                        throw; // ExecuteWithAuthRetryAsync refreshes the token and exports again
+                    }
                     catch (TaskCanceledException timeoutEx)
                     {
                         Console.WriteLine(string.Format(AppResources.SyncTimeoutExportLog, form.Title, timeoutEx.Message));

@@ -17,6 +17,7 @@ public partial class CommercialStemQuestion : ContentView
     private int _currentStemIndex;
     private List<string> _enabledFields = new();
     private List<string> _cachedDefauts = new();
+    private int _defautsRefreshCount;
 
     private ContentPage? _parentPage;
     private ToolbarItem? _multiplyToolbarItem;
@@ -93,10 +94,15 @@ public partial class CommercialStemQuestion : ContentView
     private async Task RefreshDefautsAndBuildAsync()
     {
         var stem = _stems[_currentStemIndex];
+        var refresh = ++_defautsRefreshCount;
         var defauts = await Task.Run(() =>
             _ipsService.GetDefautsAsync(
                 string.IsNullOrWhiteSpace(stem.Species) ? null : stem.Species,
-                stem.Mscr)).ConfigureAwait(false);
+                stem.Mscr));
+
+        // A later refresh (another stem, essence or MSCR) brings the current defauts
+        if (refresh != _defautsRefreshCount)
+            return;
 
         _cachedDefauts = defauts.ToList();
 
@@ -270,10 +276,7 @@ public partial class CommercialStemQuestion : ContentView
                 entry.Text = filtered;
                 isFiltering = false;
             }
-            else
-            {
-                onChanged(string.IsNullOrEmpty(filtered) ? null : filtered);
-            }
+            onChanged(string.IsNullOrEmpty(filtered) ? null : filtered);
         };
 
         var vsl = new VerticalStackLayout { Spacing = 0 };

@@ -139,6 +139,7 @@ public partial class TextQuestion : ContentView
             _isUpdatingText = true;
             TextEditor.Text = e.NewTextValue.Replace("\n", "").Replace("\r", "");
             _isUpdatingText = false;
+            ((SurveyViewModel)BindingContext).ResultChanged(sender, new TextChangedEventArgs(e.NewTextValue, TextEditor.Text));
             TextEditor.Unfocus();
             _ = TextEditor.HideKeyboardAsync();
 

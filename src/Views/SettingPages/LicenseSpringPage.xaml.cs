@@ -12,9 +12,6 @@ public partial class LicenseSpringPage : ContentPage
     {
         InitializeComponent();
         BindingContext = viewModel;
-        viewModel.KeyPartsChanged += OnKeyPartsChanged;
-        viewModel.ValidationSuccessful += OnValidationSuccessful;
-
     }
 
     protected override void OnAppearing()
@@ -22,6 +19,12 @@ public partial class LicenseSpringPage : ContentPage
         base.OnAppearing();
         DeviceDisplay.Current.MainDisplayInfoChanged += OnMainDisplayInfoChanged;
         UpdateLayoutForOrientation();
+
+        if (this.BindingContext is LicenseSpringViewModel vm)
+        {
+            vm.KeyPartsChanged += OnKeyPartsChanged;
+            vm.ValidationSuccessful += OnValidationSuccessful;
+        }
 
         //We split the key into parts if we have one
         if (this.BindingContext is LicenseSpringViewModel viewModel && !string.IsNullOrEmpty(viewModel.Key))
@@ -158,7 +161,8 @@ public partial class LicenseSpringPage : ContentPage
                 break;
             }
             
-            case { NewTextValue: var newText, OldTextValue: var oldValue } when string.IsNullOrEmpty(newText) && string.IsNullOrEmpty(oldValue):
+            case { NewTextValue: var newText, OldTextValue: var oldValue } when string.IsNullOrEmpty(newText) && !string.IsNullOrEmpty(oldValue):
+                UpdateKey();
                 FocusPreviousOne((Entry)sender);
                 break;
         }
