@@ -101,7 +101,7 @@ public partial class EntriesViewModel : ObservableObject
     /// <summary>Syncs with the portal as the settings page does, then lists the forms again (uploaded ones are marked).</summary>
     public async Task Sync()
     {
-        if (_authenticationStateService.CurrentUser is not { } user)
+        if (IsLoading || _authenticationStateService.CurrentUser is not { } user)
             return;
 
         IsLoading = true;

@@ -185,7 +185,7 @@ public partial class MainPageViewModel : ObservableObject
     /// <summary>Syncs with the portal as the signed-in user, lists the templates it left and shows the result.</summary>
     public async Task Sync()
     {
-        if (_authenticationStateService.CurrentUser is not { } user)
+        if (IsLoading || _authenticationStateService.CurrentUser is not { } user)
             return;
 
         IsLoading = true;

@@ -82,7 +82,7 @@ public partial class SettingViewModel : ObservableObject
 
     public async Task Sync()
     {
-        if (_authenticationStateService?.CurrentUser is not { } user)
+        if (IsLoading || _authenticationStateService?.CurrentUser is not { } user)
             return;
 
         IsLoading = true;
