@@ -119,6 +119,16 @@ public class DeviceQuestionTests : IDisposable
         Assert.Equal(new[] { "0123456789012" }, (ObservableCollection<string>)form.Questions[0].Result!);
     }
 
+    /// <summary>Taps a stem field and clicks a value in the picker fragment it opens.</summary>
+    private static void Pick<TFragment>(SurveyApp app, Grid fields, string field, string value) where TFragment : ValuePickerFragment
+    {
+        var border = (Border)fields.Find<Label>().Single(l => l.Text == field).Parent!.Parent!;
+        border.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(border);
+        var fragment = app.Page.Find<TFragment>().Single(f => f.IsVisible);
+        fragment.Find<Button>().Single(b => b.Text == value).SendClicked();
+        Assert.False(fragment.IsVisible);
+    }
+
     [Fact]
     public async Task Two_stems_are_picked_through_the_fragments_with_a_defect_and_its_class_from_the_database()
     {
@@ -131,14 +141,7 @@ public class DeviceQuestionTests : IDisposable
         var view = app.View<CommercialStemQuestion>();
         var fields = view.FindByName<Grid>("FieldsLayout");
         Task DefectsListed(int count) => SurveyApp.Until(() => fields.Find<Picker>().Single().ItemsSource!.Count == count);
-        void Pick<TFragment>(string field, string value) where TFragment : ValuePickerFragment
-        {
-            var border = (Border)fields.Find<Label>().Single(l => l.Text == field).Parent!.Parent!;
-            border.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(border);
-            var fragment = app.Page.Find<TFragment>().Single(f => f.IsVisible);
-            fragment.Find<Button>().Single(b => b.Text == value).SendClicked();
-            Assert.False(fragment.IsVisible);
-        }
+        void Pick<TFragment>(string field, string value) where TFragment : ValuePickerFragment => DeviceQuestionTests.Pick<TFragment>(app, fields, field, value);
 
         await DefectsListed(10);
         Pick<EssencePickerFragment>(AppResources.StemSpecies, "ERS");
@@ -189,9 +192,7 @@ public class DeviceQuestionTests : IDisposable
             """);
         app.ShowQuestionInPage();
         var fields = app.View<CommercialStemQuestion>().FindByName<Grid>("FieldsLayout");
-        var border = (Border)fields.Find<Label>().Single(l => l.Text == AppResources.StemSpecies).Parent!.Parent!;
-        border.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(border);
-        app.Page.Find<EssencePickerFragment>().Single(f => f.IsVisible).Find<Button>().Single(b => b.Text == "ERS").SendClicked();
+        Pick<EssencePickerFragment>(app, fields, AppResources.StemSpecies, "ERS");
 
         await SurveyApp.Until(() => fields.Find<Picker>().Single().ItemsSource!.Count == 7);
         await Task.Delay(700); // the first query, with no species, has answered
